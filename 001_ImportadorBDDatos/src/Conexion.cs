@@ -422,7 +422,7 @@ namespace ImportadorBD.Datos
             if (Id != null)
             {
                 string sql = "SELECT s.id_servidor, s.nombre, s.ip, s.puerto, s.ip_pre, s.puerto_pre, s.usuario, " +
-                    " convert(AES_DECRYPT(s.`password`, SHA2('CLAVE_AES_PLACEHOLDER',224)) using UTF8) As password" +
+                    " convert(AES_DECRYPT(s.`password`, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) using UTF8) As password" +
                     " FROM servidores AS s" +
                     " INNER JOIN conexiones AS c ON c.id_servidor_destino = s.id_servidor" +
                     " AND c.id_conexion = " + Id;

@@ -176,11 +176,11 @@ namespace ImportadorBD.Datos
 			// or decrypts to the literal "System.Byte[]" (what ToString gives for a byte array)
 			// are rewritten. Readable passwords are left as they are. The method returns the
 			// number of rows changed, 0 when either input is empty, and -1 on error.
-			Query.CommandText = "UPDATE servidores SET `password` = AES_ENCRYPT(@pwd, SHA2('CLAVE_CIFRADO',224)) WHERE usuario = @user AND (" +
+			Query.CommandText = "UPDATE servidores SET `password` = AES_ENCRYPT(@pwd, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) WHERE usuario = @user AND (" +
 				"  `password` IS NULL OR " +
-				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO',224)) USING utf8) IS NULL OR " +
-				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO',224)) USING utf8) = '' OR " +
-				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO',224)) USING utf8) = 'System.Byte[]')";
+				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) USING utf8) IS NULL OR " +
+				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) USING utf8) = '' OR " +
+				"  CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) USING utf8) = 'System.Byte[]')";
 
 			DbParameter dbParameter = Query.CreateParameter();
 			dbParameter.ParameterName = "@pwd";
@@ -210,7 +210,7 @@ namespace ImportadorBD.Datos
 			// The password comes back as decrypted UTF-8 text. It is NULL when the stored value
 			// does not decrypt.
 			Query.CommandText = "SELECT id_servidor, ip, nombre, puerto, usuario, " +
-				"CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO',224)) USING utf8) AS `password`, host_name, ip_pre, puerto_pre " +
+				"CONVERT(AES_DECRYPT(`password`, SHA2('CLAVE_CIFRADO_PLACEHOLDER',224)) USING utf8) AS `password`, host_name, ip_pre, puerto_pre " +
 				"FROM servidores WHERE id_servidor = @id";
 			DbParameter param = Query.CreateParameter();
 			param.ParameterName = "@id";

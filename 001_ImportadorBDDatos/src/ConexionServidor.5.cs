@@ -9,7 +9,6 @@ namespace ImportadorBD.Datos
 {
     public partial class ConexionServidor
     {
-        public ConexionDB ConexionDB;
 
         /// <summary>
         /// Builds the cost-accounting insert scripts for one month, plus the amounts behind them,

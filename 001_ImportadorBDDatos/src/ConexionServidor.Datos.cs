@@ -10,7 +10,6 @@ namespace ImportadorBD.Datos
     /// </summary>
     public partial class ConexionServidor
     {
-        public ConexionDB ConexionDB;
 
         public DateTime getUltimaFechaHoraImportacion(Int32 id_volcado, UInt64 id_importacion_excluido = 0, bool reiniciar = false, int RectificacionTiempoHoras = 0)
         {
