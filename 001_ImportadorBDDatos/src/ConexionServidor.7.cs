@@ -135,5 +135,85 @@ namespace ImportadorBD.Datos
                 return false;
             }
         }
+
+        /// <summary>
+        /// Visor del log de errores del servicio: filtra por nivel y host (vacío o "TODOS" = todos) y por
+        /// texto en mensaje o excepción, lo más reciente primero y como mucho <paramref name="limite"/> filas.
+        /// Con <paramref name="agrupar"/> junta los mensajes iguales con sus veces y la última vez.
+        /// </summary>
+        public DataTable getLogErrores(string nivel, string texto, bool agrupar, int limite, string host)
+        {
+            bool has_nivel = !string.IsNullOrEmpty(nivel) && nivel.ToUpperInvariant() != "TODOS";
+            bool has_host = !string.IsNullOrEmpty(host) && host.ToUpperInvariant() != "TODOS";
+            bool has_texto = !string.IsNullOrEmpty(texto);
+            System.Collections.Generic.List<string> where_parts = new System.Collections.Generic.List<string>();
+            if (has_nivel) where_parts.Add("nivel = @nivel");
+            if (has_host) where_parts.Add("host_name = @host");
+            if (has_texto) where_parts.Add("(mensaje LIKE @texto OR excepcion LIKE @texto)");
+            string wherePart = where_parts.Count > 0 ? " WHERE " + string.Join(" AND ", where_parts) : "";
+
+            var cmd = this.ConexionDB.CreateCommand();
+            cmd.CommandText = agrupar
+                ? "SELECT nivel AS `Nivel`, mensaje AS `Mensaje`, COUNT(*) AS `Veces`, MAX(fh_evento) AS `Última vez` " +
+                  "FROM log_errores_servicio" + wherePart + " GROUP BY nivel, mensaje ORDER BY MAX(fh_evento) DESC LIMIT @limite"
+                : "SELECT fh_evento AS `Fecha`, host_name AS `Host`, nivel AS `Nivel`, mensaje AS `Mensaje`, excepcion AS `Excepción`, " +
+                  "version_app AS `Versión`, archivo_log AS `Archivo` " +
+                  "FROM log_errores_servicio" + wherePart + " ORDER BY fh_evento DESC LIMIT @limite";
+            if (has_nivel) ConexionDB.addParameter("@nivel", nivel, DbType.String, ref cmd);
+            if (has_host) ConexionDB.addParameter("@host", host, DbType.String, ref cmd);
+            if (has_texto) ConexionDB.addParameter("@texto", "%" + texto + "%", DbType.String, ref cmd);
+            ConexionDB.addParameter("@limite", limite, DbType.Int32, ref cmd);
+            try
+            {
+                return this.ConexionDB.ExecuteDataTable(cmd);
+            }
+            catch (Exception ex)
+            {
+                DatosTrace.Error("getLogErrores", ex);
+                return new DataTable();
+            }
+        }
+
+        /// <summary>Hosts distintos que tienen líneas en log_errores_servicio.</summary>
+        public DataTable getHostsLog()
+        {
+            var cmd = this.ConexionDB.CreateCommand();
+            cmd.CommandText = "SELECT DISTINCT host_name FROM log_errores_servicio ORDER BY host_name";
+            try
+            {
+                return this.ConexionDB.ExecuteDataTable(cmd);
+            }
+            catch (Exception ex)
+            {
+                DatosTrace.Error("getHostsLog", ex);
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Borra las líneas del ámbito: un nivel (WARN, ERROR...) o todas con vacío o "TODOS"; con
+        /// <paramref name="host"/> solo las de ese host. Devuelve filas borradas, o -1 si falla.
+        /// </summary>
+        public int borrarLogErrores(string ambito, string host)
+        {
+            bool has_nivel = !string.IsNullOrEmpty(ambito) && ambito.ToUpperInvariant() != "TODOS";
+            bool has_host = !string.IsNullOrEmpty(host) && host.ToUpperInvariant() != "TODOS";
+            System.Collections.Generic.List<string> where_parts = new System.Collections.Generic.List<string>();
+            if (has_nivel) where_parts.Add("nivel = @nivel");
+            if (has_host) where_parts.Add("host_name = @host");
+            var cmd = this.ConexionDB.CreateCommand();
+            cmd.CommandText = "DELETE FROM log_errores_servicio" + (where_parts.Count > 0 ? " WHERE " + string.Join(" AND ", where_parts) : "");
+            if (has_nivel) ConexionDB.addParameter("@nivel", ambito, DbType.String, ref cmd);
+            if (has_host) ConexionDB.addParameter("@host", host, DbType.String, ref cmd);
+            try
+            {
+                return this.ConexionDB.ExecuteNonQuery(cmd, false);
+            }
+            catch (Exception ex)
+            {
+                DatosTrace.Error("borrarLogErrores", ex);
+                return -1;
+            }
+        }
     }
 }

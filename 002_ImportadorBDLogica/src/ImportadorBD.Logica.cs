@@ -807,8 +807,8 @@ namespace ImportadorBD.Logica
 
         public System.Data.DataTable SelectEjercicioPeriodoAnalitica(int Ejercicio, int NumeroPeriodo)
         {
-            // The method name here differs in case from the data-layer method it calls
-            // (selectEjercicioPeriodoAnalitica).
+            // Rows of murano.carga_analitica_sage for that exercise and period, in id order; the
+            // data-layer method has the same name starting in lower case.
             return conexion.selectEjercicioPeriodoAnalitica(Ejercicio, NumeroPeriodo);
         }
 
