@@ -74,7 +74,7 @@ namespace ImportadorBD.Logica
             }
         }
 
-        private ConectorNativo.Proveedor _proveedor = ConectorNativo.Proveedor.ODBC;
+        private ConectorNativo.Proveedor _proveedor = ConectorNativo.Proveedor.Odbc;
 
         /// <summary>Proveedor de la conexión ADO.NET (ODBC genérico o nativo).</summary>
         public ConectorNativo.Proveedor Proveedor

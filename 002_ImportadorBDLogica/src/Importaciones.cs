@@ -241,12 +241,12 @@ namespace ImportadorBD.Logica
                 // untouched. That is why it can run before or during a normal connection.
                 string tipo = conexionObject.Driver.DriverTipo.Tipo;
                 ConectorNativo.Proveedor prov = ConectorNativo.Seleccionar(tipo);
-                if (prov == ConectorNativo.Proveedor.Ninguno)
+                if (prov == ConectorNativo.Proveedor.Odbc)
                     return "El tipo '" + tipo + "' no tiene conector nativo (solo ODBC).";
                 string cn = conexionObject.getCadenaConexionNativa(prov);
                 if (string.IsNullOrEmpty(cn))
                     return "No se pudo construir la cadena de conexión nativa.";
-                ConexionODBC oc = new ConexionODBC(prov, cn);
+                Datos.ConexionODBC oc = new Datos.ConexionODBC(prov, cn);
                 if (oc.Conectar())
                 {
                     // Disconnect errors are ignored, because reaching this point already proves
@@ -275,7 +275,7 @@ namespace ImportadorBD.Logica
             ConectorNativo.Proveedor prov = ConectorNativo.Seleccionar(tipo);
             // The native route is used only when the server setting conectores_nativos equals 1.
             // Any other value, or a missing setting (default 0), goes straight to ODBC.
-            if (conexionServidor.getConfigAppInt("conectores_nativos", 0) == 1 && prov != ConectorNativo.Proveedor.Ninguno)
+            if (conexionServidor.getConfigAppInt("conectores_nativos", 0) == 1 && prov != ConectorNativo.Proveedor.Odbc)
             {
                 string cnNativa = conexionObject.getCadenaConexionNativa(prov);
                 if (!string.IsNullOrEmpty(cnNativa))
@@ -303,7 +303,7 @@ namespace ImportadorBD.Logica
 
             // The provider is reset to ODBC here. A reused object whose last connection was native
             // therefore does not try the native route again with an ODBC string.
-            conexionODBC.Proveedor = ConectorNativo.Proveedor.Ninguno;
+            conexionODBC.Proveedor = ConectorNativo.Proveedor.Odbc;
             string cadena = conexionObject.getCadenaConexionODBC();
             try
             {
@@ -593,9 +593,9 @@ namespace ImportadorBD.Logica
             foreach (String nombre_esquema in esquemas.Keys)
             {
                 // Alta masiva en UNA sola sentencia SQL.
-                List<ConexionServidor.TablaBulk> tablas = new List<ConexionServidor.TablaBulk>();
+                List<Datos.ConexionServidor.TablaBulk> tablas = new List<Datos.ConexionServidor.TablaBulk>();
                 foreach (ConexionODBC.TablaDescubierta td in this.conexionODBC.getTablasDetalladas(nombre_esquema))
-                    tablas.Add(new ConexionServidor.TablaBulk { Nombre = td.Nombre, EsquemaSql = td.EsquemaSql, EsVista = td.EsVista });
+                    tablas.Add(new Datos.ConexionServidor.TablaBulk { Nombre = td.Nombre, EsquemaSql = td.EsquemaSql, EsVista = td.EsVista });
                 // Each schema's tables are sent in one bulk statement. A failure on any schema
                 // rolls back the schemas already sent in this call.
                 if (!this.conexionServidor.addTablasBulk(ulong.Parse(esquemas[nombre_esquema].ToString()), tablas))
@@ -2046,7 +2046,7 @@ namespace ImportadorBD.Logica
                 // Written first, so the monitor shows the load as running even if it fails while
                 // still being set up.
                 this.conexionServidor.updateImportacion(id_importacion, "fh_inicio", DateTime.Now);
-                this.conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.EnProceso);
+                this.conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.EnProceso);
 
                 dTabla = this.conexionServidor.getTableBy("importaciones", "id_importacion", id_importacion);
 
@@ -2946,7 +2946,7 @@ namespace ImportadorBD.Logica
                 {
                     // The dump procedure runs only after the commit.
                     conexionDestino.Conexion.ConexionDB.commitTrans();
-                    conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.Correcto);
+                    conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.Correcto);
                     if (!string.IsNullOrEmpty(dVolcado.Rows[0]["procedimiento"].ToString()))
                     {
                         FaseImportacion(id_importacion, "Ejecutando procedimiento");
@@ -2959,7 +2959,7 @@ namespace ImportadorBD.Logica
                             string msgProc = (ex.InnerException ?? ex).Message;
                             // A failed procedure marks the row FalloProcedimiento but returns
                             // true, since the data is already committed.
-                            conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.FalloProcedimiento);
+                            conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.FalloProcedimiento);
                             if (conexionServidor.TieneColumnasMonitor())
                             {
                                 try { conexionServidor.updateImportacion(id_importacion, "mensaje_error", "Sync OK, fallo procedimiento: " + msgProc); } catch { }
@@ -2980,12 +2980,12 @@ namespace ImportadorBD.Logica
                     conexionDestino.Conexion.ConexionDB.rollbackTrans();
                     if (cancelado)
                     {
-                        conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.Cancelado);
+                        conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.Cancelado);
                         FaseImportacion(id_importacion, "Cancelado");
                     }
                     else
                     {
-                        conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.Error);
+                        conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.Error);
                         if (conexionServidor.TieneColumnasMonitor() && !string.IsNullOrEmpty(_ultimoErrorVolcado))
                         {
                             try { conexionServidor.updateImportacion(id_importacion, "mensaje_error", _ultimoErrorVolcado); } catch { }
@@ -3047,7 +3047,7 @@ namespace ImportadorBD.Logica
                 {
                     try
                     {
-                        conexionServidor.updateImportacion(id_importacion, "id_estado", ConexionServidor.Estados.Error);
+                        conexionServidor.updateImportacion(id_importacion, "id_estado", Datos.ConexionServidor.Estados.Error);
                         conexionServidor.updateImportacion(id_importacion, "fh_fin", DateTime.Now);
                     }
                     catch (Exception exFin)
