@@ -353,10 +353,11 @@ namespace ImportadorBD.Logica
                     return;
 
                 var hostName = Environment.MachineName;
+                var filasServidor = conexionServidor.getTableBy("servidores", "host_name", hostName);
                 var filasProgramas = conexionServidor.getTableBy(
                     "programas",
                     "id_servidor_ejecucion",
-                    "(SELECT id_servidor FROM servidores WHERE host_name = '" + hostName.Replace("'", "''") + "')");
+                    filasServidor.Rows.Count > 0 ? filasServidor.Rows[0]["id_servidor"] : 0);
 
                 var ahora = DateTime.Now;
                 // All timers are rebuilt from scratch on every reload, so a program's timing
