@@ -41,5 +41,46 @@ namespace ImportadorBD.Tests
             Assert.Equal("", cs.AsegurarEsquemaTrabajo());
             return cs;
         }
+
+        /// <summary>
+        /// Da de alta el servidor destino (esta MariaDB, con host_name = esta máquina), el driver ODBC
+        /// y una conexión de origen con SERVER, PORT, DATABASE, UID y PWD.
+        /// tipo "PostgreSQL" + "PostgreSQL Unicode", o "MySQL" + "MariaDB Unicode".
+        /// </summary>
+        public static Conexion RegistrarOrigen(ConexionServidor cs, string nombre, string tipo, string driver, string puerto, string baseDatos)
+        {
+            var srv = new Servidor(cs.ConexionDB);
+            if (!srv.GetBy("nombre", "local"))
+            {
+                Assert.True(new Servidor(cs.ConexionDB, null, "127.0.0.1", "local", int.Parse(Puerto), Usuario, Clave, Environment.MachineName).Add());
+                Assert.True(srv.GetBy("nombre", "local"));
+            }
+            var drv = new Driver(cs.ConexionDB);
+            if (!drv.GetBy("driver", driver))
+            {
+                var dt = new DriverTipo(cs.ConexionDB);
+                Assert.True(dt.GetBy("driver_tipo", tipo));
+                Assert.True(new Driver(cs.ConexionDB, null, dt, driver).Add());
+                Assert.True(drv.GetBy("driver", driver));
+            }
+            var cx = new Conexion(cs.ConexionDB, null, nombre, srv, drv);
+            Assert.True(cx.Add());
+            cx.GetById(Convert.ToInt32(Valor("SELECT MAX(id_conexion) FROM importador.conexiones")));
+            cx.AddParametro(1, "127.0.0.1");
+            cx.AddParametro(2, puerto);
+            cx.AddParametro(3, baseDatos);
+            cx.AddParametro(5, Usuario);
+            cx.AddParametro(4, Clave);
+            return cx;
+        }
+
+        /// <summary>Ejecuta SQL en la base `origen` de PostgreSQL.</summary>
+        public static void SqlPg(string sql)
+        {
+            using var c = new Npgsql.NpgsqlConnection(CadenaPg);
+            c.Open();
+            using var cmd = new Npgsql.NpgsqlCommand(sql, c);
+            cmd.ExecuteNonQuery();
+        }
     }
 }
