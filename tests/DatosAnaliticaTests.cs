@@ -43,13 +43,12 @@ namespace ImportadorBD.Tests
             Assert.Empty(cs.SelectDeleteEnImportacion("DELETE FROM intranet.subasuntos WHERE id_subasunto = 10").Rows);
             Assert.Empty(cs.SelectDeleteEnImportacion("SELECT subasunto FROM intranet.subasuntos WHERE id_subasunto = 10").Rows);
 
-            Entorno.Sql("INSERT INTO importador.servidores (id_servidor, nombre, ip, puerto, usuario, host_name) VALUES (1,'s','127.0.0.1',3306,'u',''); " +
-                "INSERT INTO importador.drivers (id_driver, id_driver_tipo, driver) SELECT 1, MIN(id_driver_tipo), 'MariaDB Unicode' FROM importador.drivers_tipos; " +
-                "INSERT INTO importador.conexiones (id_conexion, nombre, id_servidor_destino, id_driver) VALUES (7,'c7',1,1), (9,'c9',1,1)");
-            Assert.True(cs.addVolcado((int)cs.addTabla(cs.addEsquema(7, "db7"), "t"), "d", "t7", "", false, false, null, null, null, null, null, null, 31));
-            Assert.True(cs.addVolcado((int)cs.addTabla(cs.addEsquema(9, "db9"), "t"), "d", "t9", "", false, false, null, null, null, null, null, null, 32));
-            Assert.Equal(7, cs.generar_id_conexion(31));
-            Assert.Equal(9, cs.generar_id_conexion(32));
+            int c7 = Entorno.RegistrarOrigen(cs, "c7", "MySQL", "MariaDB Unicode", Entorno.Puerto, "db7").Id.Value;
+            int c9 = Entorno.RegistrarOrigen(cs, "c9", "MySQL", "MariaDB Unicode", Entorno.Puerto, "db9").Id.Value;
+            Assert.True(cs.addVolcado((int)cs.addTabla(cs.addEsquema(c7, "db7"), "t"), "d", "t7", "", false, false, null, null, null, null, null, null, 31));
+            Assert.True(cs.addVolcado((int)cs.addTabla(cs.addEsquema(c9, "db9"), "t"), "d", "t9", "", false, false, null, null, null, null, null, null, 32));
+            Assert.Equal(c7, cs.generar_id_conexion(31));
+            Assert.Equal(c9, cs.generar_id_conexion(32));
             Assert.Equal(0, cs.generar_id_conexion(33));
         }
 
