@@ -112,7 +112,7 @@ namespace ImportadorBD.Logica
         /// Finds $name$ placeholders in condicion_origen. Each match is looked up in vars under its
         /// full text, dollar signs included.
         /// </summary>
-        private readonly Regex rgx_variable = new Regex(@"\$[\w\W\S]*\$");
+        private readonly Regex rgx_variable = new Regex(@"\$[\w\W\S]*?\$");
         private readonly Regex rgx_campo = new Regex(@"\[\w*\]");
         /// <summary>
         /// When set, this value replaces every other way of computing the incremental threshold in
@@ -1451,20 +1451,22 @@ namespace ImportadorBD.Logica
             {
                 string where = "FROM information_schema.COLUMNS WHERE TABLE_SCHEMA='" + EscSql(esquema) +
                                "' AND TABLE_NAME='" + EscSql(tabla) + "' AND COLUMN_NAME='" + EscSql(col) + "'";
+                // The lookups are SELECTs: run them as text, as GetTipoColumnaDestino does.
+                Func<string, object> escalar = q => { DbCommand c = conexionDestino.Conexion.ConexionDB.CreateCommand(); c.CommandText = q; return conexionDestino.Conexion.ConexionDB.ExecuteScalar(c); };
                 // A NULL character length means a column type with no character length. There is
                 // nothing to widen, and the original error is rethrown.
-                object olen = conexionDestino.ExecuteScalar("SELECT CHARACTER_MAXIMUM_LENGTH " + where);
+                object olen = escalar("SELECT CHARACTER_MAXIMUM_LENGTH " + where);
                 if (olen == null || olen == System.DBNull.Value) return false; // ya es TEXT/BLOB
                 long current = Convert.ToInt64(olen);
 
                 // Nullability
-                object onull = conexionDestino.ExecuteScalar("SELECT IS_NULLABLE " + where);
+                object onull = escalar("SELECT IS_NULLABLE " + where);
                 // NOT NULL is copied, because MODIFY would otherwise make the column nullable.
                 string nullStr = (onull != null && onull.ToString() == "NO") ? " NOT NULL" : " NULL";
 
                 // Charset/collation (si los hay)
-                object ocs = conexionDestino.ExecuteScalar("SELECT CHARACTER_SET_NAME " + where);
-                object ocl = conexionDestino.ExecuteScalar("SELECT COLLATION_NAME " + where);
+                object ocs = escalar("SELECT CHARACTER_SET_NAME " + where);
+                object ocl = escalar("SELECT COLLATION_NAME " + where);
                 string csSql = "";
                 // The charset and collation are kept, because MODIFY would otherwise reset them to
                 // the table defaults.
@@ -2193,7 +2195,7 @@ namespace ImportadorBD.Logica
                                     if (!campoRow.IsNull("campo_pk"))
                                     {
                                         Normalizacion normalizacion = new Normalizacion(campoRow["tabla_normalizacion"].ToString(), campoRow["campo_pk"].ToString(), campoRow["campo_valor"].ToString());
-                                        normalizaciones.Add(indiceNormalizacion, normalizacion);
+                                        normalizaciones.Add(indiceCampo, normalizacion);
                                         cmd_insert += "`" + campoRow["campo_pk"].ToString() + "`, ";
                                         // Key columns are left out of ON DUPLICATE KEY UPDATE. An
                                         // upsert therefore updates only non-key columns.
@@ -2571,14 +2573,16 @@ namespace ImportadorBD.Logica
                                                     DbCommand cmdDestinoPk = conexionDestino.Conexion.ConexionDB.CreateCommand();
                                                     cmdDestinoPk.CommandText = sqlDeletes;
                                                     cmdDestinoPk.CommandType = CommandType.Text;
-                                                    ReaderDestinoPk = conexionDestino.Conexion.ConexionDB.ExecuteReader(cmdDestinoPk);
+                                                    // The keys are read in full first: the deletes below run on
+                                                    // the same connection, which cannot hold an open reader.
+                                                    DataTable clavesDestino = conexionDestino.Conexion.ConexionDB.ExecuteDataTable(cmdDestinoPk);
                                                     // The WHERE is appended once. Each key to delete is
                                                     // then added to it as a quoted literal.
                                                     cmd_destino_tmp += " WHERE " + campo_pk_destino + " = ";
-                                                    while (ReaderDestinoPk.Read())
+                                                    foreach (DataRow filaClave in clavesDestino.Rows)
                                                     {
-                                                        if (ReaderDestinoPk.IsDBNull(0)) continue;
-                                                        string claveDestino = ReaderDestinoPk[0].ToString();
+                                                        if (filaClave.IsNull(0)) continue;
+                                                        string claveDestino = filaClave[0].ToString();
                                                         // Keys still present in the source are kept. Every
                                                         // other destination key is deleted with its own
                                                         // statement.
@@ -2595,7 +2599,6 @@ namespace ImportadorBD.Logica
                                                             ImportadorLogger.Warning("No se pudo eliminar registro incremental: " + ex.Message);
                                                         }
                                                     }
-                                                    ReaderDestinoPk.Close();
                                                 }
                                             }
                                             else
@@ -2895,9 +2898,8 @@ namespace ImportadorBD.Logica
                                         else
                                         {
                                             // Tablas de normalización
-                                            for (int k = 0; k < normalizaciones.Keys.Count; k++)
+                                            foreach (Normalizacion normalizacion in normalizaciones.Values)
                                             {
-                                                Normalizacion normalizacion = (Normalizacion)normalizaciones[k];
                                                 string sqlCrear = "CREATE TABLE IF NOT EXISTS `" + esquema_destino + "`.`" + normalizacion.nombre_table + "` (`" + normalizacion.campo_pk + "` int NOT NULL ,`" + normalizacion.campo_valor + "`  varchar(255) NULL , PRIMARY KEY (`" + normalizacion.campo_pk + "`)) DEFAULT CHARACTER SET utf8 COLLATE utf8_general_ci;";
                                                 string sqlInsertar = "INSERT INTO `" + esquema_destino + "`.`" + normalizacion.nombre_table + "` (" + normalizacion.campo_pk + ", " + normalizacion.campo_valor + ") VALUES ";
                                                 string sqlValores = "";
@@ -3380,6 +3382,8 @@ namespace ImportadorBD.Logica
                             // Program runs started from here are flagged as manual.
                             importaciones.ForzarBorradoPrevio = forzarBorrado;
                             importaciones.EjecucionManual = true;
+                            importaciones.Worker = this.Worker;
+                            importaciones.Arguments = this.Arguments;
                             importaciones.ImportacionProgramada(id_programa);
                         }
                         catch (Exception ex)
