@@ -154,7 +154,7 @@ namespace ImportadorBD.Datos
                         "{A}.Comentario=c.comentario_salida_granel"},
                     new string[]{"id_sage_salida_granel_contrapartida",
                         "IFNULL(c.importe_contrapartida_salida_granel,0)<>0",
-                        "{A}.CodigoProyecto=c.CodigoProyecto AND {A}.Comentario=c.comentario_contrapartida_salida_granel",
+                        "{A}.CodigoProyecto=c.proyecto_contrapartida AND {A}.Comentario=c.comentario_contrapartida_salida_granel",
                         "{A}.Comentario=c.comentario_contrapartida_salida_granel"},
                 };
 
