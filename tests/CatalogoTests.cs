@@ -67,9 +67,9 @@ namespace ImportadorBD.Tests
             Assert.Equal(5, cxLeida.GetAllParametrosValores().Rows.Count);
 
             string odbc = cxLeida.getCadenaConexionODBC();
-            Assert.StartsWith("Driver={PostgreSQL Unicode}; ", odbc);
-            Assert.Contains("PWD=importador; ", odbc);
-            Assert.Contains("SERVER=127.0.0.1; ", odbc);
+            Assert.StartsWith("Driver={PostgreSQL Unicode};", odbc);
+            Assert.Contains("PWD=importador;", odbc);
+            Assert.Contains("SERVER=127.0.0.1;", odbc);
             Assert.Equal("Host=127.0.0.1;Port=5432;Database=origen;Username=importador;Password=importador;",
                 cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.PostgreSql));
             Assert.Null(cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.Odbc));

@@ -350,9 +350,9 @@ namespace ImportadorBD.Datos
                         }
                         else
                         {
-                            // Each pair ends in "; ", e.g. "Driver={X}; SERVER=h; " with a
-                            // trailing separator.
-                            cadenaConexion += row["parametro"] + "=" + row["valor"] + "; ";
+                            // Each pair ends in ";", e.g. "Driver={X};SERVER=h;" with a
+                            // trailing separator (unixODBC drivers reject a space after it).
+                            cadenaConexion += row["parametro"] + "=" + row["valor"] + ";";
                         }
                     }
                 }
