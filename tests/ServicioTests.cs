@@ -84,6 +84,7 @@ namespace ImportadorBD.Tests
                 Esperar(() => Cuenta("SELECT COUNT(*) FROM importador.programas_ejecuciones WHERE estado <> 'EN_PROCESO'") > 0, 60);
             }
             ImportadorLogger.WireDbSink(null);
+            Importaciones.ServiceStopRequested = false;   // el motor parado lo deja puesto para todo el proceso
 
             Assert.Equal(3L, Cuenta("SELECT COUNT(*) FROM i4_destino.i4_origen"));
             Assert.Equal("OK " + programas["este"], Entorno.Valor("SELECT CONCAT(GROUP_CONCAT(estado), ' ', GROUP_CONCAT(id_programa)) FROM importador.programas_ejecuciones"));
