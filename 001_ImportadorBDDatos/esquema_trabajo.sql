@@ -361,7 +361,7 @@ INSERT IGNORE INTO `campos_tipos` (`campo_tipo`, `id_campo_tipo_mysql`) VALUES
   ('System.Int32', 3), ('System.UInt16', 3), ('System.Int64', 4), ('System.UInt32', 4), ('System.UInt64', 4),
   ('System.Int16', 5), ('System.Byte', 5), ('System.SByte', 5), ('System.Boolean', 6), ('System.Decimal', 7),
   ('System.Double', 8), ('System.Single', 9), ('System.DateTime', 10), ('System.TimeSpan', 11),
-  ('System.Guid', 12), ('System.Byte[]', 13), ('System.Byte[](long)', 14);
+  ('System.Guid', 12), ('System.Byte[]', 13), ('System.Byte[](long)', 14), ('System.DateOnly', 10), ('System.TimeOnly', 11);
 
 CREATE FUNCTION IF NOT EXISTS `NOMBRE_SEMANA`(d VARCHAR(2)) RETURNS VARCHAR(20) DETERMINISTIC NO SQL
 RETURN ELT(CAST(d AS UNSIGNED) + 1, 'domingos', 'lunes', 'martes', 'miércoles', 'jueves', 'viernes', 'sábados');

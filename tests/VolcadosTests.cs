@@ -91,9 +91,9 @@ namespace ImportadorBD.Tests
             Assert.Null(imp.AplicarCambioTipo(plan));
             Assert.Contains("c_nombre int(11),", Columnas("cliente"));
             Assert.Equal("System.Int32", f.getCamposDestinoByIdVolcado(vCliente).Rows.Cast<DataRow>().Single(r => (string)r["campo"] == "nombre")["tipo_catalogo"]);
-            var sinTipo = imp.PlanificarCambioTipo(vCliente, "email", "c_email", "System.DateOnly");
+            var sinTipo = imp.PlanificarCambioTipo(vCliente, "email", "c_email", "System.DateTimeOffset");
             Assert.False(sinTipo.RequiereAlter);
-            Assert.Equal("Sin equivalencia MySQL para System.DateOnly; se mantiene el tipo actual.", sinTipo.Aviso);
+            Assert.Equal("Sin equivalencia MySQL para System.DateTimeOffset; se mantiene el tipo actual.", sinTipo.Aviso);
             Assert.Equal("(no existe)", imp.PlanificarCambioTipo(vLinea, "texto", "texto", "System.Int32").TipoActualDestino);
 
             var ids = f.getAllCamposViewByIdVolcado(vCliente).Rows.Cast<DataRow>().Where(r => ((string)r["Nombre campo"]).EndsWith("l")).Select(r => Convert.ToInt32(r["Id"])).ToList();
