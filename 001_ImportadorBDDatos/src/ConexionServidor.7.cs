@@ -143,25 +143,14 @@ namespace ImportadorBD.Datos
         /// </summary>
         public DataTable getLogErrores(string nivel, string texto, bool agrupar, int limite, string host)
         {
-            bool has_nivel = !string.IsNullOrEmpty(nivel) && nivel.ToUpperInvariant() != "TODOS";
-            bool has_host = !string.IsNullOrEmpty(host) && host.ToUpperInvariant() != "TODOS";
-            bool has_texto = !string.IsNullOrEmpty(texto);
-            System.Collections.Generic.List<string> where_parts = new System.Collections.Generic.List<string>();
-            if (has_nivel) where_parts.Add("nivel = @nivel");
-            if (has_host) where_parts.Add("host_name = @host");
-            if (has_texto) where_parts.Add("(mensaje LIKE @texto OR excepcion LIKE @texto)");
-            string wherePart = where_parts.Count > 0 ? " WHERE " + string.Join(" AND ", where_parts) : "";
-
             var cmd = this.ConexionDB.CreateCommand();
+            string wherePart = WhereLogErrores(nivel, host, texto, ref cmd);
             cmd.CommandText = agrupar
                 ? "SELECT nivel AS `Nivel`, mensaje AS `Mensaje`, COUNT(*) AS `Veces`, MAX(fh_evento) AS `Última vez` " +
                   "FROM log_errores_servicio" + wherePart + " GROUP BY nivel, mensaje ORDER BY MAX(fh_evento) DESC LIMIT @limite"
                 : "SELECT fh_evento AS `Fecha`, host_name AS `Host`, nivel AS `Nivel`, mensaje AS `Mensaje`, excepcion AS `Excepción`, " +
                   "version_app AS `Versión`, archivo_log AS `Archivo` " +
                   "FROM log_errores_servicio" + wherePart + " ORDER BY fh_evento DESC LIMIT @limite";
-            if (has_nivel) ConexionDB.addParameter("@nivel", nivel, DbType.String, ref cmd);
-            if (has_host) ConexionDB.addParameter("@host", host, DbType.String, ref cmd);
-            if (has_texto) ConexionDB.addParameter("@texto", "%" + texto + "%", DbType.String, ref cmd);
             ConexionDB.addParameter("@limite", limite, DbType.Int32, ref cmd);
             try
             {
@@ -196,15 +185,8 @@ namespace ImportadorBD.Datos
         /// </summary>
         public int borrarLogErrores(string ambito, string host)
         {
-            bool has_nivel = !string.IsNullOrEmpty(ambito) && ambito.ToUpperInvariant() != "TODOS";
-            bool has_host = !string.IsNullOrEmpty(host) && host.ToUpperInvariant() != "TODOS";
-            System.Collections.Generic.List<string> where_parts = new System.Collections.Generic.List<string>();
-            if (has_nivel) where_parts.Add("nivel = @nivel");
-            if (has_host) where_parts.Add("host_name = @host");
             var cmd = this.ConexionDB.CreateCommand();
-            cmd.CommandText = "DELETE FROM log_errores_servicio" + (where_parts.Count > 0 ? " WHERE " + string.Join(" AND ", where_parts) : "");
-            if (has_nivel) ConexionDB.addParameter("@nivel", ambito, DbType.String, ref cmd);
-            if (has_host) ConexionDB.addParameter("@host", host, DbType.String, ref cmd);
+            cmd.CommandText = "DELETE FROM log_errores_servicio" + WhereLogErrores(ambito, host, null, ref cmd);
             try
             {
                 return this.ConexionDB.ExecuteNonQuery(cmd, false);
@@ -214,6 +196,31 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error("borrarLogErrores", ex);
                 return -1;
             }
+        }
+
+        /// <summary>
+        /// WHERE de log_errores_servicio por nivel y host (vacío o "TODOS" = todos) y texto en mensaje
+        /// o excepción; añade sus parámetros al comando. "" si no hay filtro.
+        /// </summary>
+        private static string WhereLogErrores(string nivel, string host, string texto, ref DbCommand cmd)
+        {
+            System.Collections.Generic.List<string> where_parts = new System.Collections.Generic.List<string>();
+            if (!string.IsNullOrEmpty(nivel) && nivel.ToUpperInvariant() != "TODOS")
+            {
+                where_parts.Add("nivel = @nivel");
+                ConexionDB.addParameter("@nivel", nivel, DbType.String, ref cmd);
+            }
+            if (!string.IsNullOrEmpty(host) && host.ToUpperInvariant() != "TODOS")
+            {
+                where_parts.Add("host_name = @host");
+                ConexionDB.addParameter("@host", host, DbType.String, ref cmd);
+            }
+            if (!string.IsNullOrEmpty(texto))
+            {
+                where_parts.Add("(mensaje LIKE @texto OR excepcion LIKE @texto)");
+                ConexionDB.addParameter("@texto", "%" + texto + "%", DbType.String, ref cmd);
+            }
+            return where_parts.Count > 0 ? " WHERE " + string.Join(" AND ", where_parts) : "";
         }
     }
 }
