@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using ImportadorBD.Datos;
 using MySqlConnector;
@@ -72,6 +73,24 @@ namespace ImportadorBD.Tests
             cx.AddParametro(5, Usuario);
             cx.AddParametro(4, Clave);
             return cx;
+        }
+
+        /// <summary>
+        /// appSettings del proceso como el App.config del servicio: ConnectionString a esta MariaDB más las
+        /// claves dadas (clave, valor, ...); luego ServicioConfig.Load().
+        /// </summary>
+        public static void Configurar(params string[] claveValor)
+        {
+            var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            claveValor = [.. claveValor, "ServidorImportador.ConnectionString", CadenaCentral];
+            for (int i = 0; i < claveValor.Length; i += 2)
+            {
+                cfg.AppSettings.Settings.Remove(claveValor[i]);
+                cfg.AppSettings.Settings.Add(claveValor[i], claveValor[i + 1]);
+            }
+            cfg.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+            ImportadorBD.Logica.ServicioConfig.Load();
         }
 
         /// <summary>Ejecuta SQL en la base `origen` de PostgreSQL.</summary>

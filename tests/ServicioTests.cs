@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -21,17 +20,7 @@ namespace ImportadorBD.Tests
         /// una carpeta de log nueva, más las claves dadas; luego ServicioConfig.Load() e ImportadorLogger.Configure.</summary>
         private static void Configurar(params string[] claveValor)
         {
-            var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            claveValor = [.. claveValor, "ServidorImportador.ConnectionString", Entorno.CadenaCentral,
-                "ServidorImportador.LogDirectory", Directory.CreateTempSubdirectory("i4_log").FullName];
-            for (int i = 0; i < claveValor.Length; i += 2)
-            {
-                cfg.AppSettings.Settings.Remove(claveValor[i]);
-                cfg.AppSettings.Settings.Add(claveValor[i], claveValor[i + 1]);
-            }
-            cfg.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            ServicioConfig.Load();
+            Entorno.Configurar([.. claveValor, "ServidorImportador.LogDirectory", Directory.CreateTempSubdirectory("i4_log").FullName]);
             ImportadorLogger.Configure(ServicioConfig.LogDirectory);
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
 using System.Linq;
 using ImportadorBD.Logica;
@@ -154,15 +153,7 @@ namespace ImportadorBD.Tests
         public void EntornoPreConectaAlIpPreYRechazaElServidorSinEl()
         {
             var (f, _, idCx, _, vLinea) = Preparar();
-            var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            foreach (var (k, v) in new[] { ("ServidorImportador.ConnectionString", Entorno.CadenaCentral), ("ServidorImportador.ConnectionStringPre", ""), ("ServidorImportador.PuertoPre", "3399") })
-            {
-                cfg.AppSettings.Settings.Remove(k);
-                cfg.AppSettings.Settings.Add(k, v);
-            }
-            cfg.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            ServicioConfig.Load();
+            Entorno.Configurar("ServidorImportador.ConnectionStringPre", "", "ServidorImportador.PuertoPre", "3399");
             int idSrv = Convert.ToInt32(Entorno.Valor("SELECT id_servidor FROM importador.servidores WHERE nombre = 'local'"));
             // Producción apunta a un puerto cerrado: solo el entorno PRE (ip_pre/puerto_pre) llega a la MariaDB local.
             Assert.True(f.updateServidor("127.0.0.1", "local", 1, Entorno.Usuario, Entorno.Clave, Environment.MachineName, idSrv, idSrv));
