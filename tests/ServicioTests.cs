@@ -158,7 +158,7 @@ namespace ImportadorBD.Tests
                 new[] { new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { version.ToString() }) });
             ensamblado.DefineDynamicModule("ImportadorBD.Servicio");
             ensamblado.Save(Path.Combine(dir, "ImportadorBD.Servicio.exe"));
-            File.WriteAllText(Path.Combine(dir, "ImportadorBD.Servicio.exe.config"), "<configuration />");
+            File.WriteAllText(Path.Combine(dir, "ImportadorBD.Servicio.dll.config"), "<configuration />");
             ZipFile.CreateFromDirectory(dir, dir + ".zip");
             var bytes = File.ReadAllBytes(dir + ".zip");
             Directory.Delete(dir, true);

@@ -62,7 +62,7 @@ namespace ImportadorBD.Logica
                 error = "No se encuentra el ejecutable del servicio:\r\n" + rutaExe + "\r\n\r\nUse el botón Instalar para desplegarlo.";
                 return false;
             }
-            string rutaCfg = rutaExe + ".config";
+            string rutaCfg = System.IO.Path.ChangeExtension(rutaExe, ".dll.config");
             if (!System.IO.File.Exists(rutaCfg))
             {
                 error = "No se encuentra la configuración del servicio:\r\n" + rutaCfg;
@@ -99,9 +99,9 @@ namespace ImportadorBD.Logica
                 ZipFile.ExtractToDirectory(zipPath, stagingDir);
                 // Validación: el paquete ha de contener el servicio completo.
                 string exeStaging = System.IO.Path.Combine(stagingDir, ServiceExeFileName);
-                if (!System.IO.File.Exists(exeStaging) || !System.IO.File.Exists(exeStaging + ".config"))
+                if (!System.IO.File.Exists(exeStaging) || !System.IO.File.Exists(System.IO.Path.ChangeExtension(exeStaging, ".dll.config")))
                 {
-                    error = "El paquete del servicio descargado no contiene " + ServiceExeFileName + " (+.config).";
+                    error = "El paquete del servicio descargado no contiene " + ServiceExeFileName + " (+.dll.config).";
                     try { System.IO.Directory.Delete(stagingDir, true); } catch { }
                     return null;
                 }
