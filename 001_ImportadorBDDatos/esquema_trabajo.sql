@@ -352,7 +352,7 @@ INSERT IGNORE INTO `configuracion_app` (`clave`, `valor`) VALUES ('conectores_na
 
 INSERT IGNORE INTO `campos_tipo_mysql` (`id_campo_tipo_mysql`, `campo_tipo`, `is_longitud_t`, `decimales`) VALUES
   (1, 'VARCHAR', 1, NULL), (2, 'LONGTEXT', NULL, NULL), (3, 'INT', NULL, NULL), (4, 'BIGINT', NULL, NULL),
-  (5, 'SMALLINT', NULL, NULL), (6, 'TINYINT', NULL, NULL), (7, 'DECIMAL', 0, 4), (8, 'DOUBLE', NULL, NULL),
+  (5, 'SMALLINT', NULL, NULL), (6, 'TINYINT', NULL, NULL), (7, 'DECIMAL(65,30)', NULL, NULL), (8, 'DOUBLE', NULL, NULL),
   (9, 'FLOAT', NULL, NULL), (10, 'DATETIME', NULL, NULL), (11, 'TIME', NULL, NULL), (12, 'CHAR(36)', NULL, NULL),
   (13, 'VARBINARY', 1, NULL), (14, 'LONGBLOB', NULL, NULL);
 

@@ -63,14 +63,14 @@ namespace ImportadorBD.Tests
             Assert.True(cxLeida.AddParametro(5, "importador"));
             Assert.True(cxLeida.AddParametro(4, "secreta"));
             Assert.Equal(1L, Convert.ToInt64(Entorno.Valor("SELECT COUNT(*) FROM importador.conexiones_parametros_valores WHERE id_parametro = 4 AND valor <> 'secreta'")));
-            Assert.True(cxLeida.AddParametro(4, "importador"));
+            Assert.True(cxLeida.AddParametro(4, "pässwörd"));
             Assert.Equal(5, cxLeida.GetAllParametrosValores().Rows.Count);
 
             string odbc = cxLeida.getCadenaConexionODBC();
             Assert.StartsWith("Driver={PostgreSQL Unicode};", odbc);
-            Assert.Contains("PWD=importador;", odbc);
+            Assert.Contains("PWD=pässwörd;", odbc);
             Assert.Contains("SERVER=127.0.0.1;", odbc);
-            Assert.Equal("Host=127.0.0.1;Port=5432;Database=origen;Username=importador;Password=importador;",
+            Assert.Equal("Host=127.0.0.1;Port=5432;Database=origen;Username=importador;Password=pässwörd;",
                 cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.PostgreSql));
             Assert.Null(cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.Odbc));
 

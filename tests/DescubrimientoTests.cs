@@ -51,7 +51,7 @@ namespace ImportadorBD.Tests
             var imp = new Importaciones(f, idCx);
             Assert.True(imp.ConectarODBC(), imp.UltimoErrorODBC);
             var log = new List<string>();
-            Assert.True(imp.Descubrir(log.Add, null));
+            Assert.True(imp.Descubrir(log.Add, null), string.Join("\n", log));
             Assert.Contains("Descubrimiento completado.", log);
             Assert.Equal(Esperado, Modelo("i5_d"));
             const string ids = "SELECT GROUP_CONCAT(e.id_esquema, '/', t.id_tabla, '/', c.id_campo ORDER BY c.id_campo) FROM importador.campos c " +
@@ -87,8 +87,19 @@ namespace ImportadorBD.Tests
             Entorno.Sql("UPDATE importador.configuracion_app SET valor = '1' WHERE clave = 'conectores_nativos'");
             var imp = new Importaciones(f, idCx);
             Assert.True(imp.ConectarODBC(), imp.UltimoErrorODBC);
+            Entorno.SqlPg("ALTER TABLE i5_d.i5_cliente ADD COLUMN nota text");
             Assert.True(imp.Descubrir());
-            Assert.Equal(Esperado, Modelo("i5_d"));
+            Assert.Equal(Esperado.Replace("nombre:System.String,", "nombre:System.String,i5_cliente.nota:System.String(long),"), Modelo("i5_d"));
+
+            // La tabla destino de un volcado con el campo text se crea con él (LONGTEXT).
+            Entorno.Sql("DROP DATABASE IF EXISTS i5_dn");
+            int idTab = Convert.ToInt32(Entorno.Valor("SELECT id_tabla FROM importador.tablas WHERE nombre = 'i5_cliente'"));
+            Assert.True(f.addVolcado(idTab, "i5_dn", "cliente", null, false, false, null, null, null, null));
+            int idVol = f.getIdVolcadoPorTablaDestino(idTab, "i5_dn", "cliente");
+            Assert.True(f.addAllCamposVolcado(idVol));
+            Assert.True(imp.ConectarDestino(), imp.UltimoErrorDestino);
+            Assert.True(imp.GenerarTablaDestinoVolcado(idVol));
+            Assert.Equal("longtext", Entorno.Valor("SELECT data_type FROM information_schema.columns WHERE table_schema = 'i5_dn' AND column_name = 'nota'"));
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace ImportadorBD.Tests
             Entorno.Sql("DROP DATABASE IF EXISTS i6_dest");
             Entorno.SqlPg("DROP SCHEMA IF EXISTS i6_src CASCADE; CREATE SCHEMA i6_src; CREATE TABLE i6_src." + Tabla +
                 " (id int PRIMARY KEY, nombre varchar(20), ciudad varchar(20), fecha timestamp, importe numeric(10,2)); INSERT INTO i6_src." + Tabla +
-                " VALUES (1,'Ana','Lugo','2024-01-10 08:00',10.5),(2,'Blas','Vigo','2024-02-10 09:30',20),(3,'Carla','Lugo','2024-03-15 10:00',30.25),(4,'Dani','Ourense','2024-04-20 11:00',40)");
+                " VALUES (1,'Ana','Lugo','2024-01-10 08:00',10.5),(2,'Blas','Vigo','2024-02-10 09:30',20),(3,'Carla','Lugo','2024-03-15 10:00',30.25),(4,'Dani','Ourense','2024-04-20 11:00',1234567.89)");
             var cx = Entorno.RegistrarOrigen(cs, "pg", "PostgreSQL", "PostgreSQL Unicode", "5432", "origen");
             var f = new Fachada();
             f.Conectar(Entorno.CadenaCentral);
@@ -66,14 +66,14 @@ namespace ImportadorBD.Tests
         internal static void Importar(Importaciones imp, int idVol, string incCampo = "")
             => Correr(imp.ImportacionManual_DoWork, new List<object> { idVol, incCampo, incCampo == "" ? "" : Tabla });
 
-        /// <summary>Filas de una consulta en MariaDB como "a,b|c,d" (fechas yyyy-MM-dd HH:mm).</summary>
+        /// <summary>Filas de una consulta en MariaDB como "a,b|c,d" (fechas yyyy-MM-dd HH:mm, decimales sin ceros a la derecha).</summary>
         internal static string Filas(string sql)
         {
             using var c = new MySqlConnector.MySqlConnection("server=127.0.0.1;port=" + Entorno.Puerto + ";uid=importador;password=importador;SslMode=none");
             c.Open();
             var t = new DataTable();
             t.Load(new MySqlConnector.MySqlCommand(sql, c).ExecuteReader());
-            return string.Join("|", t.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm") : Convert.ToString(v, CultureInfo.InvariantCulture)))));
+            return string.Join("|", t.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm") : v is decimal m ? m.ToString("G29", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture)))));
         }
 
         const string Ultima = "SELECT id_estado, registros_origen, registros_escritos, LEFT(fase, 10) FROM importador.importaciones ORDER BY id_importacion DESC LIMIT 1";
@@ -85,7 +85,7 @@ namespace ImportadorBD.Tests
             int idVol = Volcado(f, imp, idCx, "copia");
             long baseline = f.getMaxIdImportacion();
             Importar(imp, idVol);
-            Assert.Equal("1,Ana,Lugo,2024-01-10 08:00,10.5000|2,Blas,Vigo,2024-02-10 09:30,20.0000|3,Carla,Lugo,2024-03-15 10:00,30.2500|4,Dani,Ourense,2024-04-20 11:00,40.0000",
+            Assert.Equal("1,Ana,Lugo,2024-01-10 08:00,10.5|2,Blas,Vigo,2024-02-10 09:30,20|3,Carla,Lugo,2024-03-15 10:00,30.25|4,Dani,Ourense,2024-04-20 11:00,1234567.89",
                 Filas("SELECT * FROM i6_dest.copia ORDER BY id"));
             Assert.Equal("3,4,4,Completado", Filas(Ultima));
             DataRow p = f.getProgresoVolcadoManual(idVol, baseline).Rows[0];

@@ -75,7 +75,7 @@ namespace ImportadorBD.Tests
             string sql = Filas("SELECT resultado_sql FROM importador.log_verificaciones");
             Assert.Contains("DELETE FROM i6_dest.real WHERE id = 9;", sql);
             // Las fechas se leen en formato español (d/M/yyyy) y se escriben año-mes-día.
-            Assert.Contains("UPDATE i6_dest.real SET id = 3, nombre = 'Carla', ciudad = 'Lugo', fecha = '2024-3-16 10:00:00', importe = 30.2500 WHERE id = 3;", sql);
+            Assert.Contains("UPDATE i6_dest.real SET id = 3, nombre = 'Carla', ciudad = 'Lugo', fecha = '2024-3-16 10:00:00', importe = 30.250000000000000000000000000 WHERE id = 3;", sql);
             Assert.Equal("0", Filas("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = 'i6_dest' AND TABLE_NAME = 'verif_tmp'"));
         }
     }

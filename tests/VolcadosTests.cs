@@ -60,7 +60,7 @@ namespace ImportadorBD.Tests
             Assert.True(imp.GenerarTablaDestinoVolcado(vCliente));
             Assert.True(imp.GenerarTablaDestinoVolcado(vLinea));
             Assert.True(imp.ExisteTablaDestinoVolcado(vCliente));
-            Assert.Equal("c_id int(11) PRI,c_nombre varchar(40),c_saldo decimal(12,4),c_alta datetime", Columnas("cliente"));
+            Assert.Equal("c_id int(11) PRI,c_nombre varchar(40),c_saldo decimal(65,30),c_alta datetime", Columnas("cliente"));
             Assert.Equal("pedido int(11) PRI,n int(11) PRI,texto varchar(200)", Columnas("linea"));
 
             var vista = f.getVolcadosByConexionView(idCx).Rows.Cast<DataRow>().Select(r => r["Tabla origen"] + ">" + r["Esquema destino"] + "." + r["Tabla destino"] + ":" + r["Nº Campos"] + ":" + r["Destino existe"]);
@@ -83,7 +83,7 @@ namespace ImportadorBD.Tests
             Assert.Null(imp.MapearCampoAVolcado(vCliente, "email", "c_email"));
             Assert.Null(imp.MapearCampoAVolcado(vCliente, "movil", " "));
             Assert.Equal("No se pudo dar de alta 'fax' en el catálogo.", imp.MapearCampoAVolcado(vCliente, "fax", "c_fax"));
-            Assert.Equal("c_id int(11) PRI,c_nombre varchar(40),c_saldo decimal(12,4),c_alta datetime,c_email varchar(80),movil varchar(20)", Columnas("cliente"));
+            Assert.Equal("c_id int(11) PRI,c_nombre varchar(40),c_saldo decimal(65,30),c_alta datetime,c_email varchar(80),movil varchar(20)", Columnas("cliente"));
 
             var plan = imp.PlanificarCambioTipo(vCliente, "nombre", "c_nombre", "System.Int32");
             Assert.Equal("ALTER TABLE `i5_dest`.`cliente` MODIFY COLUMN `c_nombre` INT NULL;", plan.SqlAlter);
@@ -97,8 +97,13 @@ namespace ImportadorBD.Tests
 
             var ids = f.getAllCamposViewByIdVolcado(vCliente).Rows.Cast<DataRow>().Where(r => ((string)r["Nombre campo"]).EndsWith("l")).Select(r => Convert.ToInt32(r["Id"])).ToList();
             Assert.Equal(2, imp.EliminarColumnasDestino(vCliente, ids));
-            Assert.Equal("c_id int(11) PRI,c_nombre int(11),c_saldo decimal(12,4),c_alta datetime", Columnas("cliente"));
+            Assert.Equal("c_id int(11) PRI,c_nombre int(11),c_saldo decimal(65,30),c_alta datetime", Columnas("cliente"));
             Assert.Equal(0, imp.EliminarColumnasDestino(Desconocido, ids));
+
+            // Solo las columnas del origen con datos se mapean, también la que no estaba en el catálogo.
+            Entorno.SqlPg("ALTER TABLE i5_v.cliente ADD COLUMN fax varchar(20); INSERT INTO i5_v.cliente (id, fax) VALUES (1, '981')");
+            Assert.Equal(new[] { 2, 5, 7 }, imp.SeleccionarColumnasConDatos(vCliente));
+            Assert.Equal("id,c_nombre,c_saldo,c_alta,c_email,movil,fax", string.Join(",", f.getAllCamposViewByIdVolcado(vCliente).Rows.Cast<DataRow>().Select(r => r["Nombre destino"])));
         }
 
         [Fact]

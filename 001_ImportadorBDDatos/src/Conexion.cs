@@ -329,7 +329,7 @@ namespace ImportadorBD.Datos
                     " INNER JOIN drivers AS d ON c.id_driver = d.id_driver" +
                     " WHERE c.id_conexion = " + Id + ")" +
                     " UNION" +
-                    " (SELECT p.parametro, IF(p.parametro IN ('PASSWORD', 'PWD'),convert(AES_DECRYPT(cpv.valor, SHA2('CLAVE_AES_PLACEHOLDER',224)) using latin1),convert(cpv.valor using latin1)) AS valor" +
+                    " (SELECT p.parametro, IF(p.parametro IN ('PASSWORD', 'PWD'),convert(AES_DECRYPT(cpv.valor, SHA2('CLAVE_AES_PLACEHOLDER',224)) using UTF8),convert(cpv.valor using UTF8)) AS valor" +
                     " FROM conexiones_parametros_valores AS cpv" +
                     " INNER JOIN conexiones AS c ON cpv.id_conexion = c.id_conexion" +
                     " INNER JOIN parametros AS p ON cpv.id_parametro = p.id_parametro" +
@@ -374,7 +374,7 @@ namespace ImportadorBD.Datos
 
             // parametro -> valor (desencriptado, como el ODBC equivalente)
             string sql = "SELECT p.parametro AS parametro," +
-                " IF(p.parametro IN ('PASSWORD', 'PWD'),convert(AES_DECRYPT(cpv.valor, SHA2('CLAVE_AES_PLACEHOLDER',224)) using latin1),convert(cpv.valor using latin1)) AS valor" +
+                " IF(p.parametro IN ('PASSWORD', 'PWD'),convert(AES_DECRYPT(cpv.valor, SHA2('CLAVE_AES_PLACEHOLDER',224)) using UTF8),convert(cpv.valor using UTF8)) AS valor" +
                 " FROM conexiones_parametros_valores AS cpv" +
                 " INNER JOIN conexiones AS c ON cpv.id_conexion = c.id_conexion" +
                 " INNER JOIN parametros AS p ON cpv.id_parametro = p.id_parametro" +

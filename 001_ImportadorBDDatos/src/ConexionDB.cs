@@ -239,7 +239,7 @@ namespace ImportadorBD.Datos
             }
             else
             {
-                switch (type.ToLower())
+                switch (type.ToLower().Split('(')[0])
                 {
                     case "int": //Para los tipos INT
                     case "bit": //Para los tipos BIT

@@ -390,7 +390,7 @@ namespace ImportadorBD.Datos
                         strcampos = strcampos + dRowCampos["nombre_campo_bd"].ToString() + " = '" + campoCad + "', ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "FLOAT" || dRowCampos["campo_tipo"].ToString() == "DOUBLE" ||
-                             dRowCampos["campo_tipo"].ToString() == "DECIMAL")
+                             dRowCampos["campo_tipo"].ToString().StartsWith("DECIMAL"))
                     {
                         strcampos = strcampos + dRowCampos["nombre_campo_bd"].ToString() + " = " + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace(",", ".") + ", ";
                     }
@@ -451,7 +451,7 @@ namespace ImportadorBD.Datos
                         values = values + dRowCampos["nombre_campo_bd"].ToString() + " = '" + campoCad + "', ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "FLOAT" || dRowCampos["campo_tipo"].ToString() == "DOUBLE" ||
-                             dRowCampos["campo_tipo"].ToString() == "DECIMAL")
+                             dRowCampos["campo_tipo"].ToString().StartsWith("DECIMAL"))
                     {
                         values = values + dRowCampos["nombre_campo_bd"].ToString() + " = " + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace(",", ".") + ", ";
                     }

@@ -627,6 +627,16 @@ namespace ImportadorBD.Logica
             {
                 dataReader.Close();
             }
+            // A string column with no positive size (Npgsql's text) is long, as the ODBC drivers report it.
+            foreach (DataRow fila in schemaTable.Rows)
+            {
+                int tam;
+                if (Equals(fila["DataType"], typeof(string)) && (!int.TryParse(fila["ColumnSize"].ToString(), out tam) || tam <= 0))
+                {
+                    schemaTable.Columns["IsLong"].ReadOnly = false;
+                    fila["IsLong"] = true;
+                }
+            }
             return schemaTable;
         }
 

@@ -1610,6 +1610,9 @@ namespace ImportadorBD.Logica
                 if (vacia) { omitidas++; continue; }
                 int idCampo; if (!int.TryParse(r["id_campo"].ToString(), out idCampo)) continue;
                 string nombre = r["Columna"].ToString();
+                // An unmapped column (id_campo 0) takes its catalogue id first; none skips it.
+                if (idCampo == 0) idCampo = (int)AnadirCampoCatalogoPorVolcado(idVolcado, nombre);
+                if (idCampo == 0) continue;
                 if (this.conexionServidor.addCampoVolcado(idVolcado, idCampo, nombre)) incluidas++;
             }
             return new int[] { incluidas, omitidas, total };
