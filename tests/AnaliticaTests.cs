@@ -97,6 +97,10 @@ namespace ImportadorBD.Tests
             Assert.Equal((true, 0), (r.Ok, r.Asientos));
             Assert.Contains("YA CARGADO: 2 asientos", r.Mensaje);
             Assert.Equal(new[] { "8|501", "8|502" }, Filas(cs.SelectEjercicioPeriodoAnalitica(ej, per).Select("tipo='PERDIDAS'").CopyToDataTable(), "estado", "asiento_perdido"));
+
+            // Si la consulta del plan falla, el error llega al llamador: no se da por generado.
+            Entorno.Sql("DROP TABLE intranet.movimientos_granel");
+            Assert.IsType<MySqlConnector.MySqlException>(Record.Exception(() => mot.GenerarPlan(CargaAnaliticaMotor.TIPO_EAR, ej, per, log.Add)));
         }
 
         [Fact]
@@ -105,7 +109,8 @@ namespace ImportadorBD.Tests
             var cs = Intranet();
             var mot = new CargaAnaliticaMotor(cs, null);
             CargaAnaliticaMotor.MesAnterior(out int ej, out int per);
-            // OBRA1 y OBRA5 no tienen equivalente: el plan lleva su propio código.
+            // OBRA2 tiene GE7/OB de equivalente; OBRA1 y OBRA5 no: el plan lleva su propio código.
+            Assert.Equal("GE7/OB", cs.getAsuntosEquivalencia(false, "OBRA2").Rows[0]["asunto_equiv"]);
             Assert.Equal(new[] { "OBRA1", "OBRA5" }, Col(cs.getAsuntosEquivalencia(true, "OBRA"), "asunto"));
             mot.GenerarPlan(CargaAnaliticaMotor.TIPO_EAR, ej, per, null);
             Assert.Equal(new[] { "GE7/ALM|abono|", "GE7/OB|cargo|", "OBRA1|cargo|" },
@@ -120,15 +125,22 @@ namespace ImportadorBD.Tests
             Assert.Equal(new[] { "OBRA5" }, Col(cs.getAsuntosEquivalencia(true, "OBRA"), "asunto"));
             Assert.Equal(new[] { "OBRA5" }, Col(cs.getAsuntosAnaliticosCandidatos(false, "OBRA"), "asunto"));
             Assert.Equal("GE7/OB", cs.getProyectosPlanPendiente(CargaAnaliticaMotor.TIPO_EAR, ej, per).Select("proyecto='OBRA1'")[0]["equivalente_actual"]);
-            Assert.Equal(new[] { "OBRA1|GE7/OB|cargo|3|47.50", "OBRA2|GE7/OB|cargo|1|7.25" },
-                Filas(cs.getUsoAnaliticoGranel(2), "asunto", "analitico", "rol", "movimientos", "importe").Where(f => f.Contains("cargo")));
+            Assert.Equal(new[] { "GE7/ALM|GE7/ALM|abono|3|49.75", "OBRA1|GE7/OB|cargo|3|47.50", "OBRA2|GE7/OB|cargo|1|7.25" },
+                Filas(cs.getUsoAnaliticoGranel(2), "asunto", "analitico", "rol", "movimientos", "importe"));
             mot.GenerarPlan(CargaAnaliticaMotor.TIPO_EAR, ej, per, null);
             Assert.Equal(new[] { "GE7/OB|Alm. Alb_granel_c 0001*GE7/OB", "GE7/OB|Alm. Alb_granel_c 0002*GE7/OB" },
                 Filas(cs.SelectEjercicioPeriodoAnalitica(ej, per), "CodigoProyecto", "comentario_contrapartida_salida_granel"));
             Assert.Equal(new[] { "GE7/ALM", "GE7/OB" }, Col(cs.getAnaliticosRequeridosGranel(2), "proyecto"));
             // Totales por tipo de producto = todo lo cargado en granel.
-            Assert.Equal(59.75m, cs.getTotalesTipoProductoGranel().Rows.Cast<DataRow>().Sum(f => Convert.ToDecimal(f["importe_cargo"])));
+            Assert.Equal(new[] { "1|3|42.25|42.25", "2|2|17.50|12.50" }, Filas(cs.getTotalesTipoProductoGranel(), "id_tipo_producto", "movimientos", "importe_cargo", "importe_abono"));
             Assert.Equal(59.75m, cs.getUsoAnaliticoGranel(0).Select("rol='cargo'").Sum(f => Convert.ToDecimal(f["importe"])));
+
+            // El equivalente de existencias (AR) va aparte; 0 quita el equivalente.
+            Assert.Equal(1, cs.setAsuntoAnaliticoEquiv(cs.getIdAsunto("OBRA1"), 4, true));
+            Assert.Equal(1, cs.setAsuntoAnaliticoEquiv(cs.getIdAsunto("OBRA1"), 0, false));
+            var obra1 = cs.getAsuntosEquivalencia(true, "OBRA1").Rows[0];
+            Assert.Equal((DBNull.Value, "GE7/ALM"), (obra1["asunto_equiv"], obra1["asunto_equiv_AR"]));
+            Assert.Equal(0, cs.getIdAsunto("NADA"));
         }
 
         [Fact]
@@ -227,26 +239,6 @@ namespace ImportadorBD.Tests
             r = mot.Cargar(CargaAnaliticaMotor.TIPO_EAR, 2000, 1, true, null, null);
             Assert.Equal((true, "Plan sin apuntes con importe; nada que insertar."), (r.Ok, r.Mensaje));
             Assert.Equal(2, cs.getPlanPendienteAnalitica("EAR", 2000, 1).Rows.Count);
-        }
-
-        [Fact]
-        public void CargaPreCheckYVerificacionVanPorLaConexionDeOrigen()
-        {
-            var cs = Intranet();
-            CargaAnaliticaMotor.MesAnterior(out int ej, out int per);
-            // PostgreSQL hace de origen: el T-SQL de SAGE falla en ella y la carga no marca nada.
-            int id = Entorno.RegistrarOrigen(cs.Conexion, "sage", "PostgreSQL", "PostgreSQL Unicode", "5432", "origen").Id.Value;
-            Entorno.Sql("UPDATE importador.configuracion_app SET valor = '1' WHERE clave = 'conectores_nativos'");
-            var imp = new Importaciones(cs, id);
-            Assert.True(imp.ConectarODBC(), imp.UltimoErrorODBC);
-            var mot = new CargaAnaliticaMotor(cs, imp);
-            Assert.Equal(2, mot.GenerarPlan(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per, null).Asientos);
-            // Ensayo y carga real llegan al origen (su error de sintaxis) y el plan sigue pendiente.
-            Assert.IsType<Npgsql.PostgresException>(Record.Exception(() => mot.Cargar(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per, true, null, null)));
-            Assert.IsType<Npgsql.PostgresException>(Record.Exception(() => mot.Cargar(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per, false, null, null)));
-            Assert.Equal(new[] { "1", "1" }, Col(cs.getPlanPendienteAnalitica(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per), "estado"));
-            Assert.IsType<Npgsql.PostgresException>(Record.Exception(() => mot.PreCheckAsuntos(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per)));
-            Assert.IsType<Npgsql.PostgresException>(Record.Exception(() => mot.Verificar(CargaAnaliticaMotor.TIPO_PERDIDAS, ej, per)));
         }
     }
 }

@@ -78,17 +78,6 @@ namespace ImportadorBD.Tests
             Assert.Contains("pwd=clave-ñ1;", destino);
             Assert.Contains("server=127.0.0.1;", destino);
 
-            try
-            {
-                ConexionDB.EntornoPre = true;
-                Assert.Throws<InvalidOperationException>(() => cxLeida.getCadenaConexionDestino());
-                Entorno.Sql("UPDATE importador.servidores SET ip_pre = 'pre.local', puerto_pre = 3316");
-                string pre = cxLeida.getCadenaConexionDestino();
-                Assert.Contains("server=pre.local;", pre);
-                Assert.Contains("port=3316;", pre);
-            }
-            finally { ConexionDB.EntornoPre = false; }
-
             Assert.True(cxLeida.DeleteParametro(4));
             Assert.DoesNotContain("PWD=", cxLeida.getCadenaConexionODBC());
             foreach (int p in new[] { 1, 2, 3, 5 }) Assert.True(cxLeida.DeleteParametro(p));

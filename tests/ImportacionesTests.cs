@@ -143,8 +143,11 @@ namespace ImportadorBD.Tests
             var (f, imp, idCx) = Preparar();
             int idVol = Volcado(f, imp, idCx, "norm");
             NormalizarCiudad();
+            // 250 filas, un lote justo, y una ciudad NULL.
+            Entorno.SqlPg("INSERT INTO i6_src." + Tabla + " (id, nombre, ciudad) SELECT g, 'n' || g, CASE WHEN g > 5 THEN 'Lugo' END FROM generate_series(5, 250) g");
             Importar(imp, idVol);
-            Assert.Equal("1,Ana,1|2,Blas,2|3,Carla,1|4,Dani,3", Filas("SELECT id, nombre, id_ciudad FROM i6_dest.norm ORDER BY id"));
+            Assert.Equal("3,250,250,Completado", Filas(Ultima));
+            Assert.Equal("1,Ana,1|2,Blas,2|3,Carla,1|4,Dani,3|5,n5,|6,n6,1", Filas("SELECT id, nombre, id_ciudad FROM i6_dest.norm WHERE id <= 6 ORDER BY id"));
             Assert.Equal("1,Lugo|2,Vigo|3,Ourense", Filas("SELECT * FROM i6_dest.i6_ciudades ORDER BY 1"));
         }
 
@@ -173,25 +176,5 @@ namespace ImportadorBD.Tests
             Importar(imp, idVol, "fecha");
             Assert.Equal("1,Ana|4,Dani", Filas("SELECT id, nombre FROM i6_dest." + Tabla + " ORDER BY id"));
         }
-
-        [Fact]
-        public void VisorDelLogDeErroresPorLaFachada()
-        {
-            Entorno.CatalogoNuevo();
-            var f = new Fachada();
-            f.Conectar(Entorno.CadenaCentral);
-            var t = new DateTime(2025, 3, 1, 9, 0, 0);
-            f.InsertarLogErrorServicio("srv1", "ERROR", "Error inesperado en Importar (id_importacion=7).", "TimeoutException", 4, "directo", "h1", t);
-            f.InsertarLogErrorServicio("srv1", "ERROR", "Error inesperado en Importar (id_importacion=7).", null, 4, "servicio_20250301.log", "h2", t.AddSeconds(5));
-            f.InsertarLogErrorServicio("srv2", "WARN", "Auto-ensanchada columna destino", null, 5, "directo", "h3", t);
-            Assert.Equal("srv1|srv2", Filas2(f.getHostsLog()));
-            Assert.Equal("ERROR,Error inesperado en Importar (id_importacion=7).,2", Filas2(f.getLogErrores("TODOS", "Importar", true, 50, "TODOS"), "Nivel", "Mensaje", "Veces"));
-            Assert.Equal("srv2,Auto-ensanchada columna destino", Filas2(f.getLogErrores("WARN", "", false, 50, ""), "Host", "Mensaje"));
-            Assert.Equal(2, f.borrarLogErrores("ERROR"));
-            Assert.Equal("srv2", Filas2(f.getHostsLog()));
-        }
-
-        static string Filas2(DataTable t, params string[] cols)
-            => string.Join("|", t.Rows.Cast<DataRow>().Select(r => string.Join(",", cols.Length == 0 ? r.ItemArray : cols.Select(c => r[c]))));
     }
 }

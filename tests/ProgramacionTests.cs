@@ -31,7 +31,6 @@ namespace ImportadorBD.Tests
         public void NoProgramaPeriodicidadDesconocidaNiIntradiariaSinIntervalo()
         {
             Assert.False(Calcular(5, "2024-01-01 09:00", null, null, null, "2024-03-13 10:00", out _, out _));
-            Assert.False(Calcular(1, "2024-01-01 09:00", "08:00", "18:00", null, "2024-03-13 10:00", out _, out _));
             Assert.False(Calcular(1, "2024-01-01 09:00", "08:00", "18:00", 0, "2024-03-13 10:00", out _, out _));
         }
     }

@@ -326,25 +326,18 @@ namespace ImportadorBD.Datos
             DataTable resultados = new DataTable();
             // Conexión aparte con variables de usuario, como la gemela, por @incremental_sage.
             string cadenaAnalitica = cadenaConexion + ";Allow User Variables = True";
-            try
+            // Como en la gemela, un error llega al llamador.
+            using (MySqlConnection conexion = new MySqlConnection(cadenaAnalitica))
             {
-                using (MySqlConnection conexion = new MySqlConnection(cadenaAnalitica))
+                conexion.Open();
+                DbCommand cmd = new MySqlCommand(consulta, conexion);
+                ConexionDB.addParameter("@incremental", incremental, DbType.Int32, ref cmd);
+                if (filtroManual)
                 {
-                    conexion.Open();
-                    DbCommand cmd = new MySqlCommand(consulta, conexion);
-                    ConexionDB.addParameter("@incremental", incremental, DbType.Int32, ref cmd);
-                    if (filtroManual)
-                    {
-                        ConexionDB.addParameter("@fechaBase", new DateTime(ejercicioParam, mesParam, 1), DbType.Date, ref cmd);
-                        ConexionDB.addParameter("@ejercicio", ejercicioParam, DbType.Int32, ref cmd);
-                    }
-                    new MySqlDataAdapter((MySqlCommand)cmd).Fill(resultados);
+                    ConexionDB.addParameter("@fechaBase", new DateTime(ejercicioParam, mesParam, 1), DbType.Date, ref cmd);
+                    ConexionDB.addParameter("@ejercicio", ejercicioParam, DbType.Int32, ref cmd);
                 }
-            }
-            catch (Exception ex)
-            {
-                DatosTrace.Error("generarConsultasAnalitica_EAR", ex);
-                return new DataTable();
+                new MySqlDataAdapter((MySqlCommand)cmd).Fill(resultados);
             }
             return resultados;
         }

@@ -2028,7 +2028,7 @@ namespace ImportadorBD.Logica
             // and run the dump procedure, or roll back. The finally block always ends the row.
             DataTable dTabla, dCampos, dConfig;
             DbDataReader oReader = null;
-            DbDataReader ReaderDeletes, ReaderPks, ReaderOrigenPk, ReaderDestinoPk;
+            DbDataReader ReaderDeletes, ReaderPks, ReaderOrigenPk;
             Hashtable tipos_campos = new Hashtable();
             Hashtable vars = new Hashtable();
             Hashtable normalizaciones = new Hashtable();
@@ -2190,7 +2190,6 @@ namespace ImportadorBD.Logica
                                 cmd_destino_tmp = "DELETE FROM `" + esquema_destino + "`.`" + tabla_destino + "`";
 
                                 int indiceCampo = 0;
-                                int indiceNormalizacion = 0;
                                 foreach (DataRow campoRow in dCampos.Rows)
                                 {
                                     // Normalized fields are written to their key column as an int.
@@ -2204,7 +2203,6 @@ namespace ImportadorBD.Logica
                                         // upsert therefore updates only non-key columns.
                                         if (Convert.ToUInt16(campoRow["IsKey"]) == 0)
                                             cmd_duplicate += "`" + campoRow["campo_pk"].ToString() + "` = VALUES(`" + campoRow["campo_pk"].ToString() + "`),";
-                                        indiceNormalizacion++;
                                         // tipos_campos is keyed by column position. Each key must
                                         // line up with the reader column of the same index in the
                                         // source SELECT built alongside.
@@ -2810,8 +2808,8 @@ namespace ImportadorBD.Logica
                                                 if (normalizaciones.Contains(k))
                                                 {
                                                     Normalizacion normalizacion = normalizaciones[k] as Normalizacion;
-                                                    int valorPk = normalizacion.getValuePK(oReader.GetString(k));
-                                                    valores += valorPk.ToString();
+                                                    // A NULL is written as NULL, with no lookup id.
+                                                    valores += oReader.IsDBNull(k) ? "NULL" : normalizacion.getValuePK(oReader.GetString(k)).ToString();
                                                     if (k < oReader.VisibleFieldCount - 1)
                                                         valores += ",";
                                                 }
@@ -2888,13 +2886,13 @@ namespace ImportadorBD.Logica
                                     result = false;
                                 }
 
-                                // Sends the rows left over after the last full batch.
-                                if (registros > 0 & result && valores.Length > 1)
+                                // Sends the rows left over after the last full batch, if any,
+                                // then writes the lookup tables and the count.
+                                if (registros > 0 & result)
                                 {
                                     try
                                     {
-                                        valores = valores.Substring(0, valores.Length - 1);
-                                        if (InsertConAutoAncho(cmd_insert + valores + sufijoDuplicate, esquema_destino, tabla_destino) < 1)
+                                        if (valores.Length > 1 && InsertConAutoAncho(cmd_insert + valores.Substring(0, valores.Length - 1) + sufijoDuplicate, esquema_destino, tabla_destino) < 1)
                                         {
                                             result = false;
                                         }
