@@ -15,6 +15,7 @@ namespace ImportadorBD.Logica
     {
         private const string ServiceName = "BBDD_Sync";
         private const string ServiceExeFileName = "ImportadorBD.Servicio.exe";
+        private const string ServiceConfigFileName = "ImportadorBD.Servicio.dll.config";
         private const string ServiceSubfolder = "Servicio";
 
         /// <summary>Ruta fija de instalación del servicio.</summary>
@@ -62,7 +63,7 @@ namespace ImportadorBD.Logica
                 error = "No se encuentra el ejecutable del servicio:\r\n" + rutaExe + "\r\n\r\nUse el botón Instalar para desplegarlo.";
                 return false;
             }
-            string rutaCfg = System.IO.Path.ChangeExtension(rutaExe, ".dll.config");
+            string rutaCfg = System.IO.Path.Combine(ServicioInstallDir, ServiceConfigFileName);
             if (!System.IO.File.Exists(rutaCfg))
             {
                 error = "No se encuentra la configuración del servicio:\r\n" + rutaCfg;
@@ -99,9 +100,9 @@ namespace ImportadorBD.Logica
                 ZipFile.ExtractToDirectory(zipPath, stagingDir);
                 // Validación: el paquete ha de contener el servicio completo.
                 string exeStaging = System.IO.Path.Combine(stagingDir, ServiceExeFileName);
-                if (!System.IO.File.Exists(exeStaging) || !System.IO.File.Exists(System.IO.Path.ChangeExtension(exeStaging, ".dll.config")))
+                if (!System.IO.File.Exists(exeStaging) || !System.IO.File.Exists(System.IO.Path.Combine(stagingDir, ServiceConfigFileName)))
                 {
-                    error = "El paquete del servicio descargado no contiene " + ServiceExeFileName + " (+.dll.config).";
+                    error = "El paquete del servicio descargado no contiene " + ServiceExeFileName + " (+" + ServiceConfigFileName + ").";
                     try { System.IO.Directory.Delete(stagingDir, true); } catch { }
                     return null;
                 }
