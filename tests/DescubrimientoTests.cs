@@ -134,6 +134,12 @@ namespace ImportadorBD.Tests
             var informe = imp.RedescubrirModelo(idVol).Rows.Cast<DataRow>().Select(r => r["campo_origen"] + ":" + r["estado"] + ":" + r["clave"]);
             Assert.Equal("id:MAPEADO:PK,nombre:MAPEADO:,email:NUEVO:,alta:RETIRADO:", string.Join(",", informe));
             Assert.Empty(imp.RedescubrirModelo(idVol + 1).Rows);
+
+            // Una tabla del origen que no se puede leer da error, no todos sus campos retirados.
+            Entorno.Sql("DROP TABLE i5_origen.i5_cliente");
+            var log = new List<string>();
+            Assert.Empty(imp.RedescubrirModeloConexion(idCx, log.Add).Rows);
+            Assert.Contains(log, l => l.StartsWith("  ! error en volcado " + idVol));
         }
     }
 }

@@ -106,6 +106,15 @@ namespace ImportadorBD.Tests
             Importar(imp, idVol);
             Assert.Equal("1,Ana Mª|2,Blas|3,Carla", Filas("SELECT id, nombre FROM i6_dest.recarga ORDER BY id"));
             Assert.Equal("3,3,3,Completado", Filas(Ultima));
+
+            // La condición de borrado sobre un campo que en el destino se llama de otra forma.
+            int idLugo = Volcado(f, imp, idCx, "lugo", "ciudad = 'Lugo'", borrado: true);
+            int idCiudad = f.getAllCamposViewByIdVolcado(idLugo).Rows.Cast<DataRow>().Where(r => (string)r["Nombre campo"] == "ciudad").Select(r => Convert.ToInt32(r["Id"])).Single();
+            Assert.True(f.deleteCampoVolcado(idLugo, idCiudad) && f.addCampoVolcado(idLugo, idCiudad, "poblacion"));
+            Importar(imp, idLugo);
+            Entorno.Sql("INSERT INTO i6_dest.lugo (id, poblacion) VALUES (8, 'Lugo'), (9, 'Vigo')");
+            Importar(imp, idLugo);
+            Assert.Equal("1,Lugo|3,Lugo|9,Vigo", Filas("SELECT id, poblacion FROM i6_dest.lugo ORDER BY id"));
         }
 
         [Fact]

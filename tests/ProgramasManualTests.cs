@@ -77,6 +77,15 @@ namespace ImportadorBD.Tests
             // Las fechas se leen en formato español (d/M/yyyy) y se escriben año-mes-día.
             Assert.Contains("UPDATE i6_dest.real SET id = 3, nombre = 'Carla', ciudad = 'Lugo', fecha = '2024-3-16 10:00:00', importe = 30.250000000000000000000000000 WHERE id = 3;", sql);
             Assert.Equal("0", Filas("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = 'i6_dest' AND TABLE_NAME = 'verif_tmp'"));
+
+            // Un volcado que falla delante de otro que va bien: el programa falla y lo deja en el log.
+            Entorno.Sql("CREATE VIEW i6_dest.verif_malo AS SELECT 1 AS id");
+            int idMalo = Volcado(f, imp, idCx, "verif_malo", verificar: "real");
+            Assert.True(f.addPrograma("i6 verif2", new DateTime(2024, 1, 1, 3, 0, 0), true, idCx, 2, false, Convert.ToInt32(Entorno.Valor("SELECT id_servidor FROM importador.servidores")), true, null));
+            int idProg2 = Convert.ToInt32(Entorno.Valor("SELECT MAX(id_programa) FROM importador.programas"));
+            Assert.True(f.addProgramaVolcado(idProg2, idMalo) && f.addProgramaVolcado(idProg2, Volcado(f, imp, idCx, "verif_tmp", verificar: "real")));
+            Assert.False(imp.VerificacionProgramada(idProg2));
+            Assert.Equal("1", Filas("SELECT COUNT(*) FROM importador.log_verificaciones WHERE estado = 'Fallo' AND id_programa = " + idProg2));
         }
     }
 }

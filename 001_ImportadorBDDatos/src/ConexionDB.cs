@@ -347,7 +347,7 @@ namespace ImportadorBD.Datos
         public static string getCadenaConexion(string user, string password, string server, string schema, string port)
         {
             string cadena = "server=" + server + ";uid=" + user + ";pwd=" + password + ";port=" + port +
-            ";SslMode=none;persistsecurityinfo=True";
+            ";SslMode=Preferred;persistsecurityinfo=True";
             if (schema != "")
             {
                 cadena += ";Initial Catalog=" + schema;

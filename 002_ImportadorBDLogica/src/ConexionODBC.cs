@@ -404,12 +404,12 @@ namespace ImportadorBD.Logica
         private static string FkSql(string db, string objId, bool saliente)
         {
             return saliente
-                ? "SELECT pc.name, OBJECT_NAME(fk.referenced_object_id), rc.name FROM " + db + ".sys.foreign_keys fk"
+                ? "SELECT pc.name, (SELECT o.name FROM " + db + ".sys.objects o WHERE o.object_id=fk.referenced_object_id), rc.name FROM " + db + ".sys.foreign_keys fk"
                   + " JOIN " + db + ".sys.foreign_key_columns fkc ON fkc.constraint_object_id=fk.object_id"
                   + " JOIN " + db + ".sys.columns pc ON pc.object_id=fkc.parent_object_id AND pc.column_id=fkc.parent_column_id"
                   + " JOIN " + db + ".sys.columns rc ON rc.object_id=fkc.referenced_object_id AND rc.column_id=fkc.referenced_column_id"
                   + " WHERE fk.parent_object_id=" + objId
-                : "SELECT rc.name, OBJECT_NAME(fk.parent_object_id), pc.name FROM " + db + ".sys.foreign_keys fk"
+                : "SELECT rc.name, (SELECT o.name FROM " + db + ".sys.objects o WHERE o.object_id=fk.parent_object_id), pc.name FROM " + db + ".sys.foreign_keys fk"
                   + " JOIN " + db + ".sys.foreign_key_columns fkc ON fkc.constraint_object_id=fk.object_id"
                   + " JOIN " + db + ".sys.columns pc ON pc.object_id=fkc.parent_object_id AND pc.column_id=fkc.parent_column_id"
                   + " JOIN " + db + ".sys.columns rc ON rc.object_id=fkc.referenced_object_id AND rc.column_id=fkc.referenced_column_id"
@@ -587,6 +587,7 @@ namespace ImportadorBD.Logica
             bool continuar = false;
             int timeout = 0;
             int pause = 200;
+            Exception lastError = null;
             cmd.Connection = conexion.conexion;
 
             string query = "";
@@ -617,8 +618,9 @@ namespace ImportadorBD.Logica
                     schemaTable = dataReader.GetSchemaTable();
                     continuar = true;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    lastError = e;
                     System.Threading.Thread.Sleep(pause);
                     timeout += pause;
                 }
@@ -627,6 +629,9 @@ namespace ImportadorBD.Logica
             {
                 dataReader.Close();
             }
+            // Agotados los reintentos se lanza con el último error en vez de devolver la tabla vacía.
+            if (!continuar)
+                throw new InvalidOperationException("getCampos agotó reintentos tras " + timeout + "ms.", lastError);
             // A string column with no positive size (Npgsql's text) is long, as the ODBC drivers report it.
             foreach (DataRow fila in schemaTable.Rows)
             {
@@ -673,6 +678,9 @@ namespace ImportadorBD.Logica
             int pause = 200;
             Exception lastError = null;
             const int maxTimeout = 30000;
+            // The time spent in the failed attempts counts too, so a query that times out is not
+            // run again.
+            var reloj = System.Diagnostics.Stopwatch.StartNew();
             while (timeout <= maxTimeout)
             {
                 try
@@ -688,7 +696,7 @@ namespace ImportadorBD.Logica
                 {
                     lastError = e;
                     System.Threading.Thread.Sleep(pause);
-                    timeout += pause;
+                    timeout = (int)reloj.ElapsedMilliseconds;
                 }
             }
             // Agotados los reintentos se lanza con el último error en vez de devolver null.
@@ -809,6 +817,8 @@ namespace ImportadorBD.Logica
             string insercionesGranelC = "";
             DateTime fechaIns = DateTime.MinValue;
             this.CerrarLectorPendiente();
+            if (conexion.conexion == null || conexion.conexion.State != ConnectionState.Open)
+                conexion.Conectar();
             DbConnection conn = conexion.conexion;
             // OUTPUT + transacción: los datos se leen de lo insertado
             // (inserted.AnalitPosicion/...). Todo o nada: fallo -> ROLLBACK.

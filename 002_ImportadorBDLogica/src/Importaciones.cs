@@ -206,8 +206,10 @@ namespace ImportadorBD.Logica
         /// <summary>Conecta al destino (MySQL). Devuelve false si falla (leer UltimoErrorDestino).</summary>
         public bool ConectarDestino()
         {
-            // Each call builds a fresh destination connection object and replaces the previous one
-            // in the field.
+            // Each call closes the previous destination connection and builds a fresh one in the
+            // field.
+            if (this.conexionDestino != null)
+                try { this.conexionDestino.Desconectar(); } catch (Exception ex) { ImportadorLogger.Warning("Error al desconectar destino: " + ex.Message); }
             this.conexionDestino = new ConexionDestino();
             try
             {
@@ -2641,12 +2643,13 @@ namespace ImportadorBD.Logica
                                                         {
                                                             conexionDestino.ExecuteNonQuery(cmd_destino_tmp, true);
                                                         }
-                                                        catch (Exception)
+                                                        catch (Exception ex)
                                                         {
+                                                            ImportadorLogger.Warning("No se pudo eliminar registro incremental: " + ex.Message);
                                                         }
                                                     }
-                                                    ReaderDeletes.Close();
                                                 }
+                                                ReaderDeletes.Close();
                                             }
                                         }
                                     }
@@ -2654,12 +2657,13 @@ namespace ImportadorBD.Logica
                                     if (borradoPrevio)
                                     {
                                         // Full reload. The whole destination table is deleted, or
-                                        // only the part that condicion_borrado selects.
+                                        // only the part that condicion_borrado selects, with its
+                                        // source field names turned into the destination ones.
                                         cmd_destino_tmp = "DELETE FROM `" + esquema_destino + "`.`" + tabla_destino + "`";
                                         foreach (DataRow campoRow in dCampos.Rows)
                                         {
                                             if (campoRow["campo"].ToString() != campoRow["nombre_campo_bd"].ToString())
-                                                cmd_destino_tmp = cmd_destino_tmp.Replace(campoRow["campo"].ToString(), campoRow["nombre_campo_bd"].ToString());
+                                                condicion_borrado = condicion_borrado.Replace(campoRow["campo"].ToString(), campoRow["nombre_campo_bd"].ToString());
                                         }
                                         if (!string.IsNullOrWhiteSpace(condicion_borrado))
                                             cmd_destino_tmp += " WHERE " + condicion_borrado;
@@ -3509,7 +3513,7 @@ namespace ImportadorBD.Logica
                     this._idProgramaEjecucion = 0;
                 }
             }
-            return true;
+            return result;
         }
 
         /// <summary>Importa y, si falla por un error transitorio (timeouts, bloqueos, conexión…), reintenta
@@ -3563,15 +3567,18 @@ namespace ImportadorBD.Logica
                 foreach (DataRow row in volcados.Rows)
                 {
                     ulong id_importacion = CrearImportacion(int.Parse(row["id_volcado"].ToString()), id_programa);
+                    // Each dump is judged on its own; a failure of any of them stays in result.
+                    bool ok = true;
                     if (id_importacion != 0)
-                        result = Importar(id_importacion, row["autoincremental_campo"].ToString(), row["autoincremental_tabla"].ToString());
-                    if (result)
+                        ok = Importar(id_importacion, row["autoincremental_campo"].ToString(), row["autoincremental_tabla"].ToString());
+                    if (ok)
                     {
                         // Verification runs only after a successful load. The verified destination
                         // table is remembered so it can be dropped after all dumps.
-                        result = VerificarImportacion(row["esquema_destino"].ToString(), row["tabla_verificar"].ToString(), row["esquema_destino"].ToString(), row["tabla_destino"].ToString(), row["campo_union"].ToString(), row["id_volcado"].ToString(), id_programa);
+                        ok = VerificarImportacion(row["esquema_destino"].ToString(), row["tabla_verificar"].ToString(), row["esquema_destino"].ToString(), row["tabla_destino"].ToString(), row["campo_union"].ToString(), row["id_volcado"].ToString(), id_programa);
                         tablasVerificar.Add(row["esquema_destino"].ToString() + "." + row["tabla_destino"].ToString());
                     }
+                    result &= ok;
                 }
                 // The listed destination tables are dropped once all dumps are done.
                 foreach (string tabla in tablasVerificar)
@@ -3712,6 +3719,7 @@ namespace ImportadorBD.Logica
                     ImportadorLogger.Error("Error cargando DataTable desde ODBC.", ex);
                 }
             }
+            reader.Close();
             return asientos;
         }
 

@@ -66,7 +66,7 @@ namespace ImportadorBD.Logica
             // Builds a MySQL-style connection string by plain concatenation, so a value holding
             // ';' or '=' would add or override keys. With schema left empty the string has
             // "database=;", and port defaults to "3306" when not given.
-            return "server=" + server + ";database=" + schema + ";uid=" + user + ";pwd=" + password + ";port=" + port + ";SslMode=none;persistsecurityinfo=True";
+            return "server=" + server + ";database=" + schema + ";uid=" + user + ";pwd=" + password + ";port=" + port + ";SslMode=Preferred;persistsecurityinfo=True";
         }
         public System.Data.DataTable getAllConexionesView()
         {

@@ -170,8 +170,13 @@ namespace ImportadorBD.Logica
             if (deteniendo || inicializado)
                 return;
 
+            // Under the lock that Detener takes, so a stop waits for a start in progress and a
+            // start that comes after a stop does nothing.
+            lock (_syncRoot)
             try
             {
+                if (deteniendo || inicializado)
+                    return;
                 InicializarConexion();
                 // Run before Programador, so that rows left "in process" by an earlier shutdown do
                 // not trigger the overlap check in EjecutarPrograma.

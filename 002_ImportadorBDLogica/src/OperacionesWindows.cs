@@ -138,13 +138,13 @@ namespace ImportadorBD.Logica
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software");
                 if (key != null)
                 {
-                    key = key.OpenSubKey("ODBC");
+                    using (RegistryKey padre = key) key = padre.OpenSubKey("ODBC");
                     if (key != null)
                     {
-                        key = key.OpenSubKey("ODBCINST.INI");
+                        using (RegistryKey padre = key) key = padre.OpenSubKey("ODBCINST.INI");
                         if (key != null)
                         {
-                            key = key.OpenSubKey("ODBC Drivers");
+                            using (RegistryKey padre = key) key = padre.OpenSubKey("ODBC Drivers");
                             if (key != null)
                             {
                                 foreach (String socket_nombre in key.GetValueNames())
@@ -423,7 +423,13 @@ namespace ImportadorBD.Logica
             StringBuilder script = new StringBuilder();
             script.AppendLine("@echo off");
             script.AppendLine("sc stop \"" + ServiceName + "\"");
+            // Espera (hasta 30 s) a que el servicio quede parado antes de arrancarlo.
+            script.AppendLine("set _intentos=0");
+            script.AppendLine(":espera");
             script.AppendLine("timeout /t 2 /nobreak > nul");
+            script.AppendLine("set /a _intentos+=1");
+            script.AppendLine("sc query \"" + ServiceName + "\" | find \"STOPPED\" >nul");
+            script.AppendLine("if errorlevel 1 if %_intentos% lss 15 goto espera");
             script.AppendLine("sc start \"" + ServiceName + "\"");
             script.AppendLine("if errorlevel 1 exit /b 1");
             script.AppendLine("exit /b 0");
@@ -471,7 +477,7 @@ namespace ImportadorBD.Logica
                 startInfo.UseShellExecute = true;
                 startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 
-                System.Diagnostics.Process proceso = System.Diagnostics.Process.Start(startInfo);
+                using System.Diagnostics.Process proceso = System.Diagnostics.Process.Start(startInfo);
                 if (proceso == null)
                 {
                     return "No se pudo elevar privilegios para la " + operacion + ". Ejecute la aplicación como administrador.";
@@ -513,6 +519,10 @@ namespace ImportadorBD.Logica
                     if (System.IO.File.Exists(rutaBat))
                     {
                         System.IO.File.Delete(rutaBat);
+                    }
+                    if (System.IO.File.Exists(rutaLog))
+                    {
+                        System.IO.File.Delete(rutaLog);
                     }
                 }
                 catch { }
