@@ -12,7 +12,7 @@ namespace ImportadorBD.Tests
         // Fachada conectada a un catálogo nuevo y a una intranet de prueba. Mes anterior (@m = su día 1):
         // pérdidas del albarán 0001 (OBRA1: perdido 10 - 2 recuperado, averiado 4,5), 0002 (OBRA2, equivalente GE7/OB)
         // y 0004 (fechado el mes previo); granel 0001 (OBRA1 <- GE7/ALM) y 0002 (OBRA2 <- GE7/ALM), más uno sin
-        // albarán. Tres meses antes (@g): 0003 y granel 0003 de OBRA5 (sin delegación ni equivalente).
+        // albarán. Tres meses antes (@g), su último día a las 10:00: 0003 y granel 0003 de OBRA5 (sin delegación ni equivalente).
         static ConexionServidor Intranet()
         {
             Entorno.Sql("DROP DATABASE IF EXISTS murano; DROP DATABASE IF EXISTS intranet; CREATE DATABASE intranet; " +
@@ -36,9 +36,9 @@ namespace ImportadorBD.Tests
                 " (400,'AP-0004',@m - INTERVAL 1 DAY), (600,'AG-0001',@m + INTERVAL 4 DAY), (700,'AG-0002',@m + INTERVAL 9 DAY), (800,'AG-0003',@g + INTERVAL 2 DAY); " +
                 "INSERT INTO intranet.historico_estados VALUES (1,1,1,1,@m + INTERVAL 4 DAY,10,10,100,NULL,NULL,NULL), (2,2,1,2,@m + INTERVAL 4 DAY,10,4.5,100,NULL,NULL,NULL), " +
                 " (3,1,2,3,@m + INTERVAL 6 DAY,NULL,NULL,NULL,10,2,100), (4,3,1,1,@m + INTERVAL 9 DAY,20,7.25,200,NULL,NULL,NULL), " +
-                " (5,4,1,2,@g + INTERVAL 2 DAY,50,3,300,NULL,NULL,NULL), (6,5,1,1,@m + INTERVAL 2 DAY,10,6,400,NULL,NULL,NULL); " +
+                " (5,4,1,2,LAST_DAY(@g) + INTERVAL 10 HOUR,50,3,300,NULL,NULL,NULL), (6,5,1,1,@m + INTERVAL 2 DAY,10,6,400,NULL,NULL,NULL); " +
                 "INSERT INTO intranet.movimientos_granel VALUES (10,30,NULL,40,30,NULL,@m + INTERVAL 4 DAY,600,1), (10,12.5,NULL,40,12.5,NULL,@m + INTERVAL 4 DAY,600,2), " +
-                " (20,7.25,NULL,40,7.25,NULL,@m + INTERVAL 9 DAY,700,1), (50,5,NULL,40,5,NULL,@g + INTERVAL 2 DAY,800,1), (10,5,NULL,NULL,NULL,NULL,@m + INTERVAL 1 DAY,NULL,2)");
+                " (20,7.25,NULL,40,7.25,NULL,@m + INTERVAL 9 DAY,700,1), (50,5,NULL,40,5,NULL,LAST_DAY(@g) + INTERVAL 10 HOUR,800,1), (10,5,NULL,NULL,NULL,NULL,@m + INTERVAL 1 DAY,NULL,2)");
             Entorno.CatalogoNuevo();
             var cs = new ConexionServidor();
             cs.Conectar(Entorno.CadenaCentral);
@@ -239,6 +239,12 @@ namespace ImportadorBD.Tests
             r = mot.Cargar(CargaAnaliticaMotor.TIPO_EAR, 2000, 1, true, null, null);
             Assert.Equal((true, "Plan sin apuntes con importe; nada que insertar."), (r.Ok, r.Mensaje));
             Assert.Equal(2, cs.getPlanPendienteAnalitica("EAR", 2000, 1).Rows.Count);
+
+            // Validar una fila guarda su fh_insert (una fecha) y la deja en estado 8.
+            DataRow fila = cs.getPlanPendienteAnalitica("EAR", 2000, 1).Rows[0];
+            fila["fh_insert"] = new DateTime(2024, 5, 6, 7, 8, 9);
+            cs.validacionAnalitica(fila);
+            Assert.Equal("8|2024-05-06 07:08:09.000", S(Entorno.Valor("SELECT CONCAT(estado, '|', fh_insert) FROM murano.carga_analitica_sage WHERE id = " + fila["id"])));
         }
     }
 }

@@ -73,6 +73,10 @@ namespace ImportadorBD.Tests
             Assert.Equal("Host=127.0.0.1;Port=5432;Database=origen;Username=importador;Password=pässwörd;",
                 cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.PostgreSql));
             Assert.Null(cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.Odbc));
+            // Una clave con ';' se lee entera y no corta la cadena.
+            Assert.True(cxLeida.AddParametro(4, "clave;1"));
+            var nativa = new Npgsql.NpgsqlConnectionStringBuilder(cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.PostgreSql));
+            Assert.Equal(("clave;1", "importador"), (nativa.Password, nativa.Username));
 
             string destino = cxLeida.getCadenaConexionDestino();
             Assert.Contains("pwd=clave-ñ1;", destino);

@@ -82,6 +82,7 @@ namespace ImportadorBD.Tests
             int idMy = Entorno.RegistrarOrigen(cs, "my", "MySQL", "MariaDB Unicode", Entorno.Puerto, "mysql").Id.Value;
             Assert.Equal("", new Importaciones(f, idCx).ComprobarNativo());
             Assert.Equal("El tipo 'MySQL' no tiene conector nativo (solo ODBC).", new Importaciones(f, idMy).ComprobarNativo());
+            Assert.Equal((true, false), (ImportadorBD.Datos.ConectorNativo.NativoDisponible("PostgreSQL"), ImportadorBD.Datos.ConectorNativo.NativoDisponible("MySQL")));
             Assert.False(new Importaciones(f, idCx).ConectarODBC());
 
             Entorno.Sql("UPDATE importador.configuracion_app SET valor = '1' WHERE clave = 'conectores_nativos'");

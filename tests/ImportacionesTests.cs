@@ -164,6 +164,7 @@ namespace ImportadorBD.Tests
         public void ValorMasLargoQueLaColumnaLaEnsanchaYLlegaEntero()
         {
             var (f, imp, idCx) = Preparar();
+            Entorno.SqlPg("ALTER TABLE i6_src." + Tabla + " ADD COLUMN foto bytea; UPDATE i6_src." + Tabla + " SET foto = '\\x00ff41' WHERE id = 1");
             int idVol = Volcado(f, imp, idCx, "ancho");
             NormalizarCiudad();   // con un campo normalizado la escritura va por INSERT de texto
             Importar(imp, idVol);
@@ -173,6 +174,7 @@ namespace ImportadorBD.Tests
             Assert.Equal("3,4,4,Completado", Filas(Ultima));
             Assert.Equal("varchar(1000)", Filas("SELECT COLUMN_TYPE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = 'i6_dest' AND TABLE_NAME = 'ancho' AND COLUMN_NAME = 'nombre'"));
             Assert.Equal("1,3|2,300|3,5|4,4", Filas("SELECT id, CHAR_LENGTH(nombre) FROM i6_dest.ancho ORDER BY id"));
+            Assert.Equal("00FF41|", Filas("SELECT HEX(foto) FROM i6_dest.ancho WHERE id < 3 ORDER BY id"));
         }
 
         [Fact]

@@ -46,6 +46,11 @@ namespace ImportadorBD.Tests
             Assert.Equal("i6 prog,Correcto,4,4", string.Join(",", p["Programa"], p["Estado"], p["Devueltos"], p["Procesados"]));
             DataRow e = f.getAllEjecucionesView(10).Rows.Cast<DataRow>().Single();
             Assert.Equal("OK,i6 prog,1,1,0,Sí,Sí", string.Join(",", e["Estado"], e["Programa"], e["Volcados"], e["OK"], e["Error"], e["Proc"], e["Manual"]));
+
+            // Un procedimiento que falla a medias no se repite: lo que ya hizo queda una sola vez.
+            Entorno.Sql("UPDATE importador.programas SET procedimiento = 'INSERT INTO i6_dest.marcas VALUES (0, 0); INSERT INTO i6_dest.nohay VALUES (1)' WHERE id_programa = " + idProg);
+            Assert.ThrowsAny<Exception>(() => imp.ImportacionProgramada(idProg));
+            Assert.Equal("1", Filas("SELECT COUNT(*) FROM i6_dest.marcas WHERE id_programa = 0"));
         }
 
         [Fact]
@@ -67,6 +72,7 @@ namespace ImportadorBD.Tests
             Importar(imp, Volcado(f, imp, idCx, "real"));
             // Frente al origen, la tabla real tiene una fila de más (9), una cambiada (3) y le falta otra (4).
             Entorno.Sql("INSERT INTO i6_dest.real (id, nombre) VALUES (9, 'sobra'); UPDATE i6_dest.real SET fecha = '2024-03-16 10:00' WHERE id = 3; DELETE FROM i6_dest.real WHERE id = 4");
+            Entorno.SqlPg("UPDATE i6_src." + Tabla + " SET nombre = 'Carla O''Neil' WHERE id = 3");
             int idProg = Programa(f, idCx, Volcado(f, imp, idCx, "verif_tmp", verificar: "real"), verificacion: true);
 
             Assert.True(imp.VerificacionProgramada(idProg));
@@ -75,7 +81,9 @@ namespace ImportadorBD.Tests
             string sql = Filas("SELECT resultado_sql FROM importador.log_verificaciones");
             Assert.Contains("DELETE FROM i6_dest.real WHERE id = 9;", sql);
             // Las fechas se leen en formato español (d/M/yyyy) y se escriben año-mes-día.
-            Assert.Contains("UPDATE i6_dest.real SET id = 3, nombre = 'Carla', ciudad = 'Lugo', fecha = '2024-3-16 10:00:00', importe = 30.250000000000000000000000000 WHERE id = 3;", sql);
+            // Los cambios llevan los valores del origen, con las comillas escapadas.
+            Assert.Contains("UPDATE i6_dest.real SET id = 3, nombre = 'Carla O''Neil', ciudad = 'Lugo', fecha = '2024-3-15 10:00:00', importe = 30.250000000000000000000000000 WHERE id = 3;", sql);
+            Assert.Contains("INSERT INTO i6_dest.real (id, nombre, ciudad, fecha, importe) VALUES (4, 'Dani', 'Ourense', '2024-4-20 11:00:00', 1234567.8900000000000000000000);", sql);
             Assert.Equal("0", Filas("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = 'i6_dest' AND TABLE_NAME = 'verif_tmp'"));
 
             // Un volcado que falla delante de otro que va bien: el programa falla y lo deja en el log.

@@ -25,9 +25,8 @@ namespace ImportadorBD.Datos
 
         public static bool NativoDisponible(string tipoDriver)
         {
-            // Only SQL Server is reported here, even though Seleccionar can also return
-            // PostgreSql.
-            return Seleccionar(tipoDriver) == Proveedor.SqlServer;
+            // Every type that Seleccionar gives a native client for: SQL Server and PostgreSQL.
+            return Seleccionar(tipoDriver) != Proveedor.Odbc;
         }
 
         /// <summary>Cadena nativa equivalente a los parámetros de conexión.</summary>
@@ -45,18 +44,27 @@ namespace ImportadorBD.Datos
                     // SqlClient takes the port after a comma in the server value, e.g. "db01" and
                     // "1433" become "db01,1433".
                     var srv = string.IsNullOrEmpty(port) ? server : server + "," + port;
-                    return "Server=" + srv + ";Database=" + database +
-                           ";User ID=" + uid + ";Password=" + pwd +
-                           ";TrustServerCertificate=False;Encrypt=False" +
+                    return "Server=" + Valor(srv) + ";Database=" + Valor(database) +
+                           ";User ID=" + Valor(uid) + ";Password=" + Valor(pwd) +
+                           ";TrustServerCertificate=False;Encrypt=True" +
                            ";MultipleActiveResultSets=True;";
                 case Proveedor.PostgreSql:
-                    return "Host=" + server + ";" +
-                           (string.IsNullOrEmpty(port) ? "" : "Port=" + port + ";") +
-                           "Database=" + database + ";Username=" + uid +
-                           ";Password=" + pwd + ";";
+                    return "Host=" + Valor(server) + ";" +
+                           (string.IsNullOrEmpty(port) ? "" : "Port=" + Valor(port) + ";") +
+                           "Database=" + Valor(database) + ";Username=" + Valor(uid) +
+                           ";Password=" + Valor(pwd) + ";";
             }
             // Returned for Odbc: there is no native string for that provider.
             return null;
+        }
+
+        /// <summary>The value as a connection string reads it back: quoted when it holds ';',
+        /// quotes or spaces at its ends, as is.</summary>
+        static string Valor(string v)
+        {
+            var sb = new System.Text.StringBuilder();
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, "k", v);
+            return sb.ToString(2, sb.Length - 2);
         }
     }
 }

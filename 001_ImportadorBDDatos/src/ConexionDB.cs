@@ -244,8 +244,10 @@ namespace ImportadorBD.Datos
                     case "int": //Para los tipos INT
                     case "bit": //Para los tipos BIT
                     case "binary": //Para los tipos BINARY
+                    case "varbinary":
                     case "longblob":
-                        newValue = ConexionDB.UTF8toASCII(value.ToString());
+                        // Bytes go as a hexadecimal literal, as they are.
+                        newValue = value is byte[] ? "X'" + Convert.ToHexString((byte[])value) + "'" : ConexionDB.UTF8toASCII(value.ToString());
                         break;
 
                     case "decimal": //Para los tipos DECIMAL
@@ -274,15 +276,8 @@ namespace ImportadorBD.Datos
                         break;
 
                     case "blob":  //Para los tipos BLOB
-                        string new_text = "";
-                        value = ConexionDB.UTF8toASCII(value.ToString());
-                        var recorrer = (byte[])value;
-                        for (int i = 0; i < recorrer.Length; i++)
-                        {
-                            byte b = recorrer[i];
-                            new_text += Encoding.GetEncoding(1252).GetChars(new byte[] { b })[0].ToString();
-                        }
-                        newValue = "\"" + MySQLEscape(new_text) + "\"";
+                        // Bytes go as a hexadecimal literal, as they are.
+                        newValue = "X'" + Convert.ToHexString((byte[])value) + "'";
 
                         break;
 
@@ -457,7 +452,9 @@ namespace ImportadorBD.Datos
                     catch (Exception e)
                     {
                         lastError = e;
-                        if (t != null)
+                        // Only a lost connection is retried: with the connection still open the
+                        // server has answered (an error, a timeout) and the statement may have run.
+                        if (t != null || db.State == ConnectionState.Open)
                             throw;
 
                         if (!TryReconnect())
@@ -498,6 +495,8 @@ namespace ImportadorBD.Datos
                         BindCommand(command);
                         using (MySqlDataAdapter da = new MySqlDataAdapter((MySqlCommand)command))
                         {
+                            // Rows of a failed attempt are dropped before the retry fills again.
+                            dt.Clear();
                             da.Fill(dt);
                         }
                         return dt;

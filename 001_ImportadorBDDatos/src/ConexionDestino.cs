@@ -30,7 +30,8 @@ namespace ImportadorBD.Datos
         }
 
         /// <summary>
-        /// inTransaction is not passed on; the call always runs outside the transaction.
+        /// inTransaction is not passed on: like every command of ConexionDB, the call joins the
+        /// open transaction, if there is one.
         /// </summary>
         public object ExecuteScalar(string procedure, bool inTransaction = false)
         {

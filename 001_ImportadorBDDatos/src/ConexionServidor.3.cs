@@ -486,11 +486,6 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(ex.Message, ex);
                 return false;
             }
-            //Se eliminan los campos guardados previos al cambio
-            if (dt != id_tabla)
-            {
-                if (!this.deleteAllCamposVolcado(old_id)) return false;
-            }
             //Actualiza el volcado
             comm = this.ConexionDB.CreateCommand();
             var p1 = "incremental_campo"; var p2 = "incremental_tabla";
@@ -518,6 +513,11 @@ namespace ImportadorBD.Datos
                 int nFilas = this.ConexionDB.ExecuteNonQuery(comm);
                 if (nFilas > 0)
                 {
+                    //Se eliminan los campos guardados previos al cambio, una vez hecho el cambio
+                    if (dt != id_tabla)
+                    {
+                        if (!this.deleteAllCamposVolcado(id_volcado)) return false;
+                    }
                     return true;
                 }
                 else

@@ -24,7 +24,7 @@ namespace ImportadorBD.Datos
             // current date.
             bool filtroManual = ejercicioParam > 0 && mesParam >= 1 && mesParam <= 12;
             // With 2024 and 3 the base date is '2024-03-01', so the range runs from 2024-03-01 up
-            // to LAST_DAY, which is 2024-03-31.
+            // to the end of LAST_DAY, which is 2024-03-31 23:59:59.999999.
             string fechaBase = filtroManual
                 ? "'" + ejercicioParam.ToString() + "-" + mesParam.ToString("00") + "-01'"
                 : "DATE_SUB(NOW(), INTERVAL 1 MONTH)";
@@ -42,8 +42,8 @@ namespace ImportadorBD.Datos
                 : "CAST(SUBDATE(DATE_SUB(NOW(), INTERVAL 1 MONTH), DAYOFMONTH(DATE_SUB(NOW(), INTERVAL 1 MONTH)) - 1) AS DATE)";
 
             // Every source in the union is filtered with >= fechaDesde and <= fechaHasta, so both
-            // ends of the range are inclusive.
-            string fechaHasta = "CAST(LAST_DAY(" + fechaBase + ") AS DATE)";
+            // ends of the range are inclusive; fechaHasta is the last instant of the last day.
+            string fechaHasta = "(CAST(LAST_DAY(" + fechaBase + ") AS DATE) + INTERVAL 1 DAY - INTERVAL 1 MICROSECOND)";
 
 
             // The session variable starts at the incremental value and is raised once per result
@@ -240,8 +240,8 @@ namespace ImportadorBD.Datos
 
         /// <summary>
         /// Writes one log row from a DataRow that must contain every column read below, or the
-        /// indexer throws. Null or DBNull values go in as their string form. cod_empleado_insert is
-        /// always 7535.
+        /// indexer throws. Null or DBNull values go in as their string form, but the dates go as
+        /// dates (DBNull as NULL). cod_empleado_insert is always 7535. A failed insert throws.
         /// </summary>
         public void insertarLogAnalitica(DataRow datos)
         {
@@ -286,10 +286,10 @@ namespace ImportadorBD.Datos
             ConexionDB.addParameter("@comGranel", datos["comentario_salida_granel"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@impGranelC", datos["importe_contrapartida_salida_granel"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@comGranelC", datos["comentario_contrapartida_salida_granel"]?.ToString(), DbType.String, ref cmd);
-            ConexionDB.addParameter("@fecha", datos["FechaAsiento"]?.ToString(), DbType.String, ref cmd);
+            ConexionDB.addParameter("@fecha", datos["FechaAsiento"], DbType.DateTime, ref cmd);
             ConexionDB.addParameter("@deleg", datos["IdDelegacion"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@per", datos["NumeroPeriodo"]?.ToString(), DbType.String, ref cmd);
-            ConexionDB.addParameter("@fgrab", datos["FechaGrabacion"]?.ToString(), DbType.String, ref cmd);
+            ConexionDB.addParameter("@fgrab", datos["FechaGrabacion"], DbType.DateTime, ref cmd);
             ConexionDB.addParameter("@tent", datos["TipoEntrada"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@stAc", datos["StatusAcumulado"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@stGen", datos["StatusGenerado"]?.ToString(), DbType.String, ref cmd);
@@ -297,13 +297,12 @@ namespace ImportadorBD.Datos
             ConexionDB.addParameter("@asiento", datos["asiento_perdido"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@sqGranel", datos["sq_asiento_salida_granel"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@sqGranelC", datos["sq_contrapartida_salida_granel"]?.ToString(), DbType.String, ref cmd);
-            ConexionDB.addParameter("@fhInsert", datos["fh_insert"]?.ToString(), DbType.String, ref cmd);
+            ConexionDB.addParameter("@fhInsert", datos["fh_insert"], DbType.DateTime, ref cmd);
             ConexionDB.addParameter("@idSage", datos["id_sage_salida_granel"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@idSageC", datos["id_sage_salida_granel_contrapartida"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@estado", datos["estado"]?.ToString(), DbType.String, ref cmd);
 
-            // Database errors are traced and swallowed, so the caller gets no signal that the
-            // insert failed.
+            // Database errors are traced and reach the caller.
             try
             {
                 this.ConexionDB.ExecuteNonQuery(cmd, false);
@@ -311,6 +310,7 @@ namespace ImportadorBD.Datos
             catch (Exception ex)
             {
                 DatosTrace.Error(ex.Message, ex);
+                throw;
             }
         }
 
@@ -333,7 +333,8 @@ namespace ImportadorBD.Datos
             ConexionDB.addParameter("@estado", datos["estado"]?.ToString(), DbType.String, ref cmd);
             ConexionDB.addParameter("@id", datos["id"]?.ToString(), DbType.String, ref cmd);
 
-            // As with the insert, failures are only traced and the method returns normally.
+            // As with the insert, failures are traced and reach the caller, so the row is not
+            // taken as marked.
             try
             {
                 this.ConexionDB.ExecuteNonQuery(cmd, false);
@@ -341,6 +342,7 @@ namespace ImportadorBD.Datos
             catch (Exception ex)
             {
                 DatosTrace.Error(ex.Message, ex);
+                throw;
             }
         }
 

@@ -99,7 +99,7 @@ namespace ImportadorBD.Datos
                 ConexionDB.addParameter("@u4", datos["id_sage_irreparable_contrapartida"]?.ToString() ?? "", DbType.String, ref c);
                 ConexionDB.addParameter("@u5", datos["id_sage_salida_granel"]?.ToString() ?? "", DbType.String, ref c);
                 ConexionDB.addParameter("@u6", datos["id_sage_salida_granel_contrapartida"]?.ToString() ?? "", DbType.String, ref c);
-                ConexionDB.addParameter("@fh", datos["fh_insert"]?.ToString() ?? "", DbType.String, ref c);
+                ConexionDB.addParameter("@fh", datos["fh_insert"], DbType.DateTime, ref c);
                 ConexionDB.addParameter("@id", datos["id"]?.ToString() ?? "", DbType.String, ref c);
                 try
                 {
@@ -107,8 +107,9 @@ namespace ImportadorBD.Datos
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only logged. The caller gets no sign that the update failed.
+                    // Errors are logged and reach the caller, so the row is not taken as validated.
                     DatosTrace.Error(ex.Message, ex);
+                    throw;
                 }
             }
 

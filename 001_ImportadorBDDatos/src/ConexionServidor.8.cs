@@ -277,7 +277,7 @@ namespace ImportadorBD.Datos
             string fechaDesde = filtroManual
                 ? "CAST(" + fechaBase + " AS DATE)"
                 : "CAST(SUBDATE(DATE_SUB(NOW(), INTERVAL 1 MONTH), DAYOFMONTH(DATE_SUB(NOW(), INTERVAL 1 MONTH)) - 1) AS DATE)";
-            string fechaHasta = "CAST(LAST_DAY(" + fechaBase + ") AS DATE)";
+            string fechaHasta = "(CAST(LAST_DAY(" + fechaBase + ") AS DATE) + INTERVAL 1 DAY - INTERVAL 1 MICROSECOND)";
 
             string insert = "INSERT INTO [Logic].[dbo].[AnaMovimientos] ([CodigoEmpresa], [Ejercicio], [Asiento], [AnaCodigoCuenta], [CodigoProyecto], [ImporteAsiento], [Comentario], [FechaAsiento], [IdDelegacion], [NumeroPeriodo], [FechaGrabacion], [TipoEntrada], [StatusAcumulado], [StatusGenerado], [FactorCambio]) VALUES ('1001', '\",x.Ejercicio,\"', '\",@incremental_sage,\"', '60200000', '\",";
             string albaran = "SUBSTRING(alb.cod_albaran_analitico, INSTR(alb.cod_albaran_analitico, '-') + 1)";

@@ -307,7 +307,7 @@ namespace ImportadorBD.Datos
             campos = campos.TrimEnd('R');
             campos = campos.TrimEnd('O');
 
-            c.CommandText = "SELECT q1.* FROM " + esquema_origen + "." + tabla_origen +
+            c.CommandText = "SELECT q2.* FROM " + esquema_origen + "." + tabla_origen +
                 " AS q1 " +
                       " INNER JOIN " + esquema_dest + "." + tabla_dest + " AS q2 " +
                       "ON q2." + campo_union + " = q1." + campo_union +
@@ -369,7 +369,7 @@ namespace ImportadorBD.Datos
                          dRowCampos["campo_tipo"].ToString() == "TEXT" || dRowCampos["campo_tipo"].ToString() == "LONGTEXT" ||
                          dRowCampos["campo_tipo"].ToString() == "MEDIUMTEXT")
                     {
-                        strcampos = strcampos + dRowCampos["nombre_campo_bd"].ToString() + " = '" + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString() + "', ";
+                        strcampos = strcampos + dRowCampos["nombre_campo_bd"].ToString() + " = '" + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace("\\", "\\\\").Replace("'", "''") + "', ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "DATE" || dRowCampos["campo_tipo"].ToString() == "DATETIME")
                     {
@@ -377,7 +377,7 @@ namespace ImportadorBD.Datos
                         string campoCad = "";
                         if (dRowCampos["campo_tipo"].ToString() == "DATE")
                         {
-                            valos = dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Split('/');
+                            valos = dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Split(' ')[0].Split('/');
                             campoCad = valos[2] + "-" + valos[1] + "-" + valos[0];
                         }
                         else
@@ -425,13 +425,13 @@ namespace ImportadorBD.Datos
                     camposInsert = camposInsert + dRowCampos["nombre_campo_bd"].ToString() + ", ";
                     if (dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString() == "")
                     {
-                        values = values + dRowCampos["nombre_campo_bd"].ToString() + " = null, ";
+                        values = values + "null, ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "CHAR" || dRowCampos["campo_tipo"].ToString() == "VARCHAR" ||
                          dRowCampos["campo_tipo"].ToString() == "TEXT" || dRowCampos["campo_tipo"].ToString() == "LONGTEXT" ||
                          dRowCampos["campo_tipo"].ToString() == "MEDIUMTEXT")
                     {
-                        values = values + dRowCampos["nombre_campo_bd"].ToString() + " = '" + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString() + "', ";
+                        values = values + "'" + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace("\\", "\\\\").Replace("'", "''") + "', ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "DATE" || dRowCampos["campo_tipo"].ToString() == "DATETIME")
                     {
@@ -439,7 +439,7 @@ namespace ImportadorBD.Datos
                         string campoCad = "";
                         if (dRowCampos["campo_tipo"].ToString() == "DATE")
                         {
-                            valos = dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Split('/');
+                            valos = dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Split(' ')[0].Split('/');
                             campoCad = valos[2] + "-" + valos[1] + "-" + valos[0];
                         }
                         else
@@ -448,16 +448,16 @@ namespace ImportadorBD.Datos
                             string[] valos2 = valos[0].Split('/');
                             campoCad = valos2[2] + "-" + valos2[1] + "-" + valos2[0] + " " + valos[1];
                         }
-                        values = values + dRowCampos["nombre_campo_bd"].ToString() + " = '" + campoCad + "', ";
+                        values = values + "'" + campoCad + "', ";
                     }
                     else if (dRowCampos["campo_tipo"].ToString() == "FLOAT" || dRowCampos["campo_tipo"].ToString() == "DOUBLE" ||
                              dRowCampos["campo_tipo"].ToString().StartsWith("DECIMAL"))
                     {
-                        values = values + dRowCampos["nombre_campo_bd"].ToString() + " = " + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace(",", ".") + ", ";
+                        values = values + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString().Replace(",", ".") + ", ";
                     }
                     else
                     {
-                        values = values + dRowCampos["nombre_campo_bd"].ToString() + " = " + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString() + ", ";
+                        values = values + dRow[dRowCampos["nombre_campo_bd"].ToString()].ToString() + ", ";
                     }
                 }
                 values = values.TrimEnd(' ');
