@@ -77,6 +77,7 @@ namespace ImportadorBD.Tests
             Assert.True(cxLeida.AddParametro(4, "clave;1"));
             var nativa = new Npgsql.NpgsqlConnectionStringBuilder(cxLeida.getCadenaConexionNativa(ConectorNativo.Proveedor.PostgreSql));
             Assert.Equal(("clave;1", "importador"), (nativa.Password, nativa.Username));
+            Assert.Contains(";PWD={clave;1};", cxLeida.getCadenaConexionODBC());
 
             string destino = cxLeida.getCadenaConexionDestino();
             Assert.Contains("pwd=clave-ñ1;", destino);

@@ -352,7 +352,11 @@ namespace ImportadorBD.Datos
                         {
                             // Each pair ends in ";", e.g. "Driver={X};SERVER=h;" with a
                             // trailing separator (unixODBC drivers reject a space after it).
-                            cadenaConexion += row["parametro"] + "=" + row["valor"] + ";";
+                            // A value holding ';' goes between braces, as ODBC reads it whole.
+                            string valor = row["valor"].ToString();
+                            if (valor.Contains(";") && !valor.StartsWith("{"))
+                                valor = "{" + valor.Replace("}", "}}") + "}";
+                            cadenaConexion += row["parametro"] + "=" + valor + ";";
                         }
                     }
                 }
