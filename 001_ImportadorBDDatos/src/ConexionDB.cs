@@ -245,6 +245,7 @@ namespace ImportadorBD.Datos
                     case "bit": //Para los tipos BIT
                     case "binary": //Para los tipos BINARY
                     case "varbinary":
+                    case "blob":  //Para los tipos BLOB
                     case "longblob":
                         // Bytes go as a hexadecimal literal, as they are.
                         newValue = value is byte[] ? "X'" + Convert.ToHexString((byte[])value) + "'" : ConexionDB.UTF8toASCII(value.ToString());
@@ -273,12 +274,6 @@ namespace ImportadorBD.Datos
                     case "varchar": //Para los tipos VARCHAR
                     case "longtext":  //Para los tipos LONGTEXT
                         newValue = "'" + ConexionDB.MySQLEscape(ConexionDB.UTF8toASCII(value.ToString())) + "'";
-                        break;
-
-                    case "blob":  //Para los tipos BLOB
-                        // Bytes go as a hexadecimal literal, as they are.
-                        newValue = "X'" + Convert.ToHexString((byte[])value) + "'";
-
                         break;
 
                     case "timestamp": //Para los tipos TIMESTAMP
