@@ -56,27 +56,27 @@ namespace ImportadorBD.Datos
         #region "CRUD"
         public bool Add()
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
             // A null Id lets the database assign the key; a set Id is inserted literally as the
             // key.
             if (Id == null) // sino trae ID, el ID es autonumerico
             {
-                oConexion.CommandText = "INSERT INTO conexiones" +
+                command.CommandText = "INSERT INTO conexiones" +
                     " (nombre, id_servidor_destino, id_driver)" +
                     " VALUES(@nombre, " + Servidor.Id + ", " + Driver.Id + ")";
             }
             else // el ID es manual
             {
-                oConexion.CommandText = "INSERT INTO conexiones" +
+                command.CommandText = "INSERT INTO conexiones" +
                     " (id_conexion, nombre, id_servidor_destino, id_driver)" +
                     " VALUES(" + Id + ", @nombre, " + Servidor.Id + ", " + Driver.Id + ")";
             }
             // Only the name is bound as a parameter; a null name is stored as an empty string.
-            addParameter("@nombre", Nombre ?? "", DbType.String, ref oConexion);
+            addParameter("@nombre", Nombre ?? "", DbType.String, ref command);
             int? iResultado = null;
             try
             {
-                iResultado = conexion.ExecuteNonQuery(oConexion);
+                iResultado = conexion.ExecuteNonQuery(command);
             }
             catch (Exception ex)
             {
@@ -101,10 +101,10 @@ namespace ImportadorBD.Datos
         /// </summary>
         public bool Update(int? oldID = null)
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
             if (oldID == null)
             {
-                oConexion.CommandText = "UPDATE conexiones SET" +
+                command.CommandText = "UPDATE conexiones SET" +
                     " nombre = @nombre," +
                     " id_servidor_destino = " + Servidor.Id + "," +
                     " id_driver = " + Driver.Id +
@@ -112,18 +112,18 @@ namespace ImportadorBD.Datos
             }
             else
             {
-                oConexion.CommandText = "UPDATE conexiones SET" +
+                command.CommandText = "UPDATE conexiones SET" +
                     " id_conexion = " + Id + "," +
                     " nombre = @nombre," +
                     " id_servidor_destino = " + Servidor.Id + "," +
                     " id_driver = " + Driver.Id +
                     " WHERE id_conexion = " + oldID;
             }
-            addParameter("@nombre", Nombre ?? "", DbType.String, ref oConexion);
+            addParameter("@nombre", Nombre ?? "", DbType.String, ref command);
             int? iResultado = null;
             try
             {
-                iResultado = conexion.ExecuteNonQuery(oConexion);
+                iResultado = conexion.ExecuteNonQuery(command);
             }
             catch (Exception ex)
             {
@@ -142,10 +142,10 @@ namespace ImportadorBD.Datos
 
         public bool Delete()
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
             if (Id != null)
             {
-                oConexion.CommandText = "DELETE FROM conexiones" +
+                command.CommandText = "DELETE FROM conexiones" +
                     " WHERE id_conexion = " + Id;
             }
             else
@@ -156,7 +156,7 @@ namespace ImportadorBD.Datos
             int? iResultado = null;
             try
             {
-                iResultado = conexion.ExecuteNonQuery(oConexion);
+                iResultado = conexion.ExecuteNonQuery(command);
             }
             catch (Exception ex)
             {
@@ -175,14 +175,14 @@ namespace ImportadorBD.Datos
 
         public bool GetById(int id)
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
             string source = "SELECT * FROM conexiones WHERE id_conexion = " + id;
-            oConexion.CommandText = source;
+            command.CommandText = source;
 
             DataTable oDataTable = null;
             try
             {
-                oDataTable = conexion.ExecuteDataTable(oConexion);
+                oDataTable = conexion.ExecuteDataTable(command);
             }
             catch (Exception ex)
             {
@@ -213,7 +213,7 @@ namespace ImportadorBD.Datos
             DataTable oDataTable = new DataTable();
             if (Id != null)
             {
-                DbCommand oConexion = conexion.CreateCommand();
+                DbCommand command = conexion.CreateCommand();
                 // DISTINCT because one parameter can be linked more than once along the driver
                 // type joins.
                 string source = "SELECT DISTINCT p.id_parametro, p.parametro" +
@@ -222,10 +222,10 @@ namespace ImportadorBD.Datos
                     " INNER JOIN drivers AS d ON d.id_driver_tipo = ctp.id_driver_tipo" +
                     " INNER JOIN conexiones AS c ON c.id_driver = d.id_driver" +
                     " WHERE c.id_conexion = " + Id;
-                oConexion.CommandText = source;
+                command.CommandText = source;
                 // Unlike the CRUD methods, errors here are not caught and reach the caller;
                 // without an Id an empty table is returned.
-                oDataTable = conexion.ExecuteDataTable(oConexion);
+                oDataTable = conexion.ExecuteDataTable(command);
             }
             return oDataTable;
         }
@@ -235,24 +235,24 @@ namespace ImportadorBD.Datos
             DataTable oDataTable = new DataTable();
             if (Id != null)
             {
-                DbCommand oConexion = conexion.CreateCommand();
+                DbCommand command = conexion.CreateCommand();
                 // The stored value is converted to UTF8 so that encrypted bytes and plain text
                 // come back in one text column.
                 string source = "SELECT cpv.id_parametro, convert(cpv.valor using UTF8) AS valor" +
                     " FROM conexiones_parametros_valores AS cpv" +
                     " WHERE cpv.id_conexion = " + Id;
-                oConexion.CommandText = source;
-                oDataTable = conexion.ExecuteDataTable(oConexion);
+                command.CommandText = source;
+                oDataTable = conexion.ExecuteDataTable(command);
             }
             return oDataTable;
         }
 
         public bool AddParametro(int id_parametro, string valor)
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
 
             // Los parámetros 4 y 12 son contraseñas: se guardan cifradas
-            oConexion.CommandText = "INSERT INTO conexiones_parametros_valores (" +
+            command.CommandText = "INSERT INTO conexiones_parametros_valores (" +
                 " \tid_conexion," +
                 " \tid_parametro," +
                 " \tvalor" +
@@ -264,14 +264,14 @@ namespace ImportadorBD.Datos
                 " \t) ON DUPLICATE KEY UPDATE valor = VALUES \t(valor)";
 
             // Id is bound as UInt32; a null Id is not checked before the insert.
-            addParameter("@id_conexion", Id, DbType.UInt32, ref oConexion);
-            addParameter("@id_parametro", id_parametro, DbType.UInt32, ref oConexion);
-            addParameter("@valor", valor, DbType.String, ref oConexion);
+            addParameter("@id_conexion", Id, DbType.UInt32, ref command);
+            addParameter("@id_parametro", id_parametro, DbType.UInt32, ref command);
+            addParameter("@valor", valor, DbType.String, ref command);
 
             int? iResultado = null;
             try
             {
-                iResultado = conexion.ExecuteNonQuery(oConexion);
+                iResultado = conexion.ExecuteNonQuery(command);
             }
             catch (Exception ex)
             {
@@ -290,16 +290,16 @@ namespace ImportadorBD.Datos
 
         public bool DeleteParametro(int id_parametro)
         {
-            DbCommand oConexion = conexion.CreateCommand();
+            DbCommand command = conexion.CreateCommand();
             // Id goes into the text directly; with a null Id the condition is left empty.
-            oConexion.CommandText = "DELETE FROM conexiones_parametros_valores" +
+            command.CommandText = "DELETE FROM conexiones_parametros_valores" +
                 " WHERE id_conexion = " + Id +
                 " AND id_parametro = " + id_parametro;
 
             int? iResultado = null;
             try
             {
-                iResultado = conexion.ExecuteNonQuery(oConexion);
+                iResultado = conexion.ExecuteNonQuery(command);
             }
             catch (Exception ex)
             {

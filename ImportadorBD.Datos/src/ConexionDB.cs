@@ -201,8 +201,8 @@ namespace ImportadorBD.Datos
                 }
                 else
                 {
-                    DateTime maxDate = DateTime.MinValue;
-                    return maxDate.ToString("yyyyMMddHHmmss");
+                    DateTime minDate = DateTime.MinValue;
+                    return minDate.ToString("yyyyMMddHHmmss");
                 }
             }
         }
@@ -305,8 +305,8 @@ namespace ImportadorBD.Datos
                                     }
                                     else
                                     {
-                                        DateTime maxDate = DateTime.MinValue;
-                                        newValue = maxDate.ToString("yyyyMMddHHmmss.fff");
+                                        DateTime minDate = DateTime.MinValue;
+                                        newValue = minDate.ToString("yyyyMMddHHmmss.fff");
                                     }
                                 }
                             }

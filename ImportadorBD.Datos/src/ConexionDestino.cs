@@ -44,22 +44,22 @@ namespace ImportadorBD.Datos
 
         public bool ExisteTablaDestinoVolcado(string esquema, string tabla)
         {
-            var cuenta = false;
-            DbCommand oConexion = ConexionDB.CreateCommand();
+            var existe = false;
+            DbCommand command = ConexionDB.CreateCommand();
             // The schema and table are bound as parameters, so names with quotes still match
             // exactly.
             string sql = "SELECT table_name\n" +
                 "FROM information_schema.tables \n" +
                 "WHERE table_schema = @esquema \n" +
                 "AND table_name = @tabla";
-            oConexion.CommandText = sql;
-            ImportadorBD.Datos.ConexionDB.addParameter("@esquema", esquema, DbType.String, ref oConexion);
-            ImportadorBD.Datos.ConexionDB.addParameter("@tabla", tabla, DbType.String, ref oConexion);
-            DbDataReader dr = ConexionDB.ExecuteReader(oConexion);
+            command.CommandText = sql;
+            ImportadorBD.Datos.ConexionDB.addParameter("@esquema", esquema, DbType.String, ref command);
+            ImportadorBD.Datos.ConexionDB.addParameter("@tabla", tabla, DbType.String, ref command);
+            DbDataReader dr = ConexionDB.ExecuteReader(command);
             // Only existence is checked; the reader is closed before returning.
-            cuenta = dr.HasRows;
+            existe = dr.HasRows;
             dr.Close();
-            return cuenta;
+            return existe;
         }
     }
 }

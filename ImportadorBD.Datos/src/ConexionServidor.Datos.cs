@@ -37,13 +37,13 @@ namespace ImportadorBD.Datos
 
                 try
                 {
-                    object obj = ConexionDB.ExecuteScalar(c);
+                    object ultimaFecha = ConexionDB.ExecuteScalar(c);
 
-                    if (obj.ToString() == null || obj.ToString() == "")
+                    if (ultimaFecha.ToString() == null || ultimaFecha.ToString() == "")
                     {
                         return (new DateTime());
                     } else {
-                        return (Convert.ToDateTime(obj.ToString()));
+                        return (Convert.ToDateTime(ultimaFecha.ToString()));
                     }                    
                 } catch (Exception ex) {
                     DatosTrace.Error(ex.Message, ex);
