@@ -124,7 +124,7 @@ namespace ImportadorBD.Datos
             ConexionDB.addParameter("@fh_evento", fhEvento, System.Data.DbType.DateTime, ref cmd);
             // An empty version string is stored as NULL as well, so "" and null cannot be told
             // apart later.
-            ConexionDB.addParameter("@version_app", (!string.IsNullOrEmpty(versionApp) ? (object)versionApp : (object)DBNull.Value), System.Data.DbType.String, ref cmd); // nullable
+            ConexionDB.addParameter("@version_app", (!string.IsNullOrEmpty(versionApp) ? (object)versionApp : DBNull.Value), System.Data.DbType.String, ref cmd); // nullable
             try
             {
                 this.ConexionDB.ExecuteNonQuery(cmd, false);

@@ -100,7 +100,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }
@@ -161,7 +161,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }
@@ -197,7 +197,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }

@@ -112,7 +112,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }
@@ -154,7 +154,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }
@@ -189,7 +189,7 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error(e.Message, e);
             }
 
-            if (((int?)result) != null && result > 0)
+            if (result != null && result > 0)
             {
                 return true;
             }
