@@ -19,8 +19,7 @@ namespace ImportadorBD.Datos
         {
             int nfilas = 0;
             System.Data.Common.DbCommand comm = this.ConexionDB.CreateCommand();
-            var aux1 = "DELETE\nFROM\n\tesquemas\nWHERE\n\tid_conexion = @id_conexion";
-            comm.CommandText = aux1;
+            comm.CommandText = "DELETE\nFROM\n\tesquemas\nWHERE\n\tid_conexion = @id_conexion";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             // Declared as UInt64 while the argument is int. Other methods bind the same column as
@@ -59,8 +58,7 @@ namespace ImportadorBD.Datos
             // The joins with tablas and campos multiply the rows. GROUP BY id_esquema collapses
             // them back to one row per schema, with e.* relying on MySQL allowing columns that
             // depend on the grouping key.
-            var aux1 = "SELECT\n\te.*\nFROM\n\tesquemas AS e\nINNER JOIN tablas AS t ON t.id_esquema = e.id_esquema\nINNER JOIN campos AS c ON c.id_tabla = t.id_tabla\nWHERE\ne.id_conexion = @id_conexion\nGROUP BY\n\te.id_esquema";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\n\te.*\nFROM\n\tesquemas AS e\nINNER JOIN tablas AS t ON t.id_esquema = e.id_esquema\nINNER JOIN campos AS c ON c.id_tabla = t.id_tabla\nWHERE\ne.id_conexion = @id_conexion\nGROUP BY\n\te.id_esquema";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -86,8 +84,7 @@ namespace ImportadorBD.Datos
         public System.Data.DataTable getEsquemasConTablas(int id_conexion)
         {
             System.Data.Common.DbCommand comm = this.ConexionDB.CreateCommand();
-            var aux1 = "SELECT\n\te.*\nFROM\n\tesquemas AS e\nINNER JOIN tablas AS t ON t.id_esquema = e.id_esquema\nWHERE\n   e.id_conexion = @id_conexion\nGROUP BY\n\te.id_esquema";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\n\te.*\nFROM\n\tesquemas AS e\nINNER JOIN tablas AS t ON t.id_esquema = e.id_esquema\nWHERE\n   e.id_conexion = @id_conexion\nGROUP BY\n\te.id_esquema";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -115,8 +112,7 @@ namespace ImportadorBD.Datos
             System.Data.Common.DbCommand comm = this.ConexionDB.CreateCommand();
             // The LEFT JOIN keeps tables with no dumps, and COUNT(v.id_volcado) gives 0 for them
             // instead of 1.
-            var aux1 = "SELECT\n\tt.id_tabla, t.nombre, t.id_esquema, t.esquema_sql, t.es_vista, COUNT(v.id_volcado) AS n_volcados\nFROM\n\ttablas AS t\n\tLEFT JOIN volcados AS v ON v.id_tabla = t.id_tabla\nWHERE\n   t.id_esquema = @id_esquema\nGROUP BY\n\tt.id_tabla, t.nombre, t.id_esquema, t.esquema_sql, t.es_vista\nORDER BY\n\tt.esquema_sql, t.nombre";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\n\tt.id_tabla, t.nombre, t.id_esquema, t.esquema_sql, t.es_vista, COUNT(v.id_volcado) AS n_volcados\nFROM\n\ttablas AS t\n\tLEFT JOIN volcados AS v ON v.id_tabla = t.id_tabla\nWHERE\n   t.id_esquema = @id_esquema\nGROUP BY\n\tt.id_tabla, t.nombre, t.id_esquema, t.esquema_sql, t.es_vista\nORDER BY\n\tt.esquema_sql, t.nombre";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -313,8 +309,7 @@ namespace ImportadorBD.Datos
             System.Data.Common.DbCommand comm = this.ConexionDB.CreateCommand();
             // GROUP BY t.id_tabla returns one row per table, however many fields it has. Tables
             // with no fields are left out by the INNER JOIN.
-            var aux1 = "SELECT\n\tt.*\nFROM\n\ttablas AS t\nINNER JOIN campos AS c ON c.id_tabla = t.id_tabla\nWHERE\n   t.id_esquema = @id_esquema\nGROUP BY\n\tt.id_tabla";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\n\tt.*\nFROM\n\ttablas AS t\nINNER JOIN campos AS c ON c.id_tabla = t.id_tabla\nWHERE\n   t.id_esquema = @id_esquema\nGROUP BY\n\tt.id_tabla";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -340,8 +335,7 @@ namespace ImportadorBD.Datos
             // 'Destino existe' checks information_schema on the same server for each dump, so it
             // only reflects schemas visible to this connection. GROUP BY id_volcado collapses the
             // LEFT JOIN so that COUNT(vc.id_campo) is 0 when there are no fields.
-            var aux1 = "SELECT\nv.id_volcado AS `Id`,\ne.nombre AS `Esquema origen`,\nt.nombre AS `Tabla origen`,\nv.esquema_destino AS `Esquema destino`,\nv.tabla_destino AS `Tabla destino`,\nv.orden AS `Orden`,\nv.procedimiento AS Procedimiento,\nv.ejecutar_proc_siempre AS ejecutar_proc_siempre,\nCOUNT(vc.id_campo) AS `Nº Campos`,\nIF(EXISTS(SELECT 1 FROM information_schema.tables it WHERE it.table_schema=v.esquema_destino AND it.table_name=v.tabla_destino),'Sí','No') AS `Destino existe`\nFROM\nvolcados AS v\nINNER JOIN tablas AS t ON t.id_tabla = v.id_tabla\nINNER JOIN esquemas AS e ON e.id_esquema = t.id_esquema\nINNER JOIN conexiones AS c ON c.id_conexion = e.id_conexion AND c.id_conexion = @id_conexion\nLEFT JOIN volcados_campos AS vc ON vc.id_volcado = v.id_volcado\nGROUP BY\nv.id_volcado";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\nv.id_volcado AS `Id`,\ne.nombre AS `Esquema origen`,\nt.nombre AS `Tabla origen`,\nv.esquema_destino AS `Esquema destino`,\nv.tabla_destino AS `Tabla destino`,\nv.orden AS `Orden`,\nv.procedimiento AS Procedimiento,\nv.ejecutar_proc_siempre AS ejecutar_proc_siempre,\nCOUNT(vc.id_campo) AS `Nº Campos`,\nIF(EXISTS(SELECT 1 FROM information_schema.tables it WHERE it.table_schema=v.esquema_destino AND it.table_name=v.tabla_destino),'Sí','No') AS `Destino existe`\nFROM\nvolcados AS v\nINNER JOIN tablas AS t ON t.id_tabla = v.id_tabla\nINNER JOIN esquemas AS e ON e.id_esquema = t.id_esquema\nINNER JOIN conexiones AS c ON c.id_conexion = e.id_conexion AND c.id_conexion = @id_conexion\nLEFT JOIN volcados_campos AS vc ON vc.id_volcado = v.id_volcado\nGROUP BY\nv.id_volcado";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -385,8 +379,7 @@ namespace ImportadorBD.Datos
             // SELECT * over three tables returns duplicate column names (such as id_tabla and
             // id_esquema). The DataTable fill renames the repeats, so read columns by their first
             // name.
-            var aux1 = "SELECT\n*\nFROM\nvolcados AS v\nINNER JOIN tablas AS t ON v.id_tabla = t.id_tabla\nINNER JOIN esquemas AS e ON t.id_esquema = e.id_esquema\nWHERE\nv.id_volcado = @id_volcado";
-            comm.CommandText = aux1;
+            comm.CommandText = "SELECT\n*\nFROM\nvolcados AS v\nINNER JOIN tablas AS t ON v.id_tabla = t.id_tabla\nINNER JOIN esquemas AS e ON t.id_esquema = e.id_esquema\nWHERE\nv.id_volcado = @id_volcado";
             //Añade el parámetro
             System.Data.Common.DbParameter p = comm.CreateParameter();
             p.DbType = System.Data.DbType.Int32;
@@ -417,11 +410,11 @@ namespace ImportadorBD.Datos
         public bool addVolcado(int id_tabla, string esquema_destino, string tabla_destino, string condicion, bool borrado_previo, bool ejecutar_proc_siempre, string incremental_campo, string incremental_tabla, string tabla_veridicar, string campo_verificar, string procedimiento = null, int? orden = null, int? id_volcado = null)
         {
             System.Data.Common.DbCommand comm = this.ConexionDB.CreateCommand();
-            var p1 = "incremental_campo"; var p2 = "incremental_tabla";
+            var colIncrementalCampo = "incremental_campo"; var colIncrementalTabla = "incremental_tabla";
             // If id_volcado is null, the column receives NULL, which the database is expected to
             // turn into an automatic id. Otherwise the given id is inserted, and a duplicate
             // raises an error that is logged and returned as false.
-            comm.CommandText = $"INSERT INTO volcados (id_volcado, id_tabla, esquema_destino, tabla_destino, condicion_origen, borrado_previo, procedimiento, ejecutar_proc_siempre, orden, " + p1 + ", " + p2 + ", tabla_verificar, campo_union)\n VALUES(@id_volcado, @id_tabla, @esquema_destino, @tabla_destino, @condicion, @borrado_previo, @procedimiento, @ejecutar_proc_siempre, @orden, @incremental_campo, @incremental_tabla, @tabla_verificar, @campo_verificar)";
+            comm.CommandText = $"INSERT INTO volcados (id_volcado, id_tabla, esquema_destino, tabla_destino, condicion_origen, borrado_previo, procedimiento, ejecutar_proc_siempre, orden, " + colIncrementalCampo + ", " + colIncrementalTabla + ", tabla_verificar, campo_union)\n VALUES(@id_volcado, @id_tabla, @esquema_destino, @tabla_destino, @condicion, @borrado_previo, @procedimiento, @ejecutar_proc_siempre, @orden, @incremental_campo, @incremental_tabla, @tabla_verificar, @campo_verificar)";
             // The parameter is named @tabla_verificar but the method argument is tabla_veridicar.
             // The value @campo_verificar is written to the column campo_union.
             ConexionDB.addParameter("@id_tabla", id_tabla, System.Data.DbType.UInt32, ref comm);
@@ -473,13 +466,13 @@ namespace ImportadorBD.Datos
             //Comprueba si hay cambios en las tablas asociadas y, en caso de haberlas, elimina los campos previos guardados
             comm.CommandText = $"SELECT id_tabla FROM volcados WHERE id_volcado = @old_id";
             ConexionDB.addParameter("@old_id", old_id, System.Data.DbType.UInt32, ref comm);
-            int dt;
+            int id_tabla_anterior;
             try
             {
                 // Reads the table the dump was linked to before the update. If old_id does not
                 // exist, ExecuteScalar yields null, ToString throws, and the method returns false
                 // without changing anything.
-                dt = int.Parse(this.ConexionDB.ExecuteScalar(comm).ToString());
+                id_tabla_anterior = int.Parse(this.ConexionDB.ExecuteScalar(comm).ToString());
             }
             catch (Exception ex)
             {
@@ -488,10 +481,10 @@ namespace ImportadorBD.Datos
             }
             //Actualiza el volcado
             comm = this.ConexionDB.CreateCommand();
-            var p1 = "incremental_campo"; var p2 = "incremental_tabla";
+            var colIncrementalCampo = "incremental_campo"; var colIncrementalTabla = "incremental_tabla";
             // id_volcado itself can be changed here. The row is found by @old_id and given
             // @id_volcado, so both parameters are needed even when they are equal.
-            comm.CommandText = $"UPDATE volcados SET id_volcado = @id_volcado, id_tabla = @id_tabla, esquema_destino = @esquema_destino, tabla_destino = @tabla_destino, condicion_origen = @condicion, borrado_previo = @borrado_previo, procedimiento = @procedimiento,ejecutar_proc_siempre = @ejecutar_proc_siempre,orden = @orden, " + p1 + " = @incremental_campo, " + p2 + " = @incremental_tabla, tabla_verificar = @tabla_verificar, campo_union = @campo_verificar WHERE id_volcado = @old_id";
+            comm.CommandText = $"UPDATE volcados SET id_volcado = @id_volcado, id_tabla = @id_tabla, esquema_destino = @esquema_destino, tabla_destino = @tabla_destino, condicion_origen = @condicion, borrado_previo = @borrado_previo, procedimiento = @procedimiento,ejecutar_proc_siempre = @ejecutar_proc_siempre,orden = @orden, " + colIncrementalCampo + " = @incremental_campo, " + colIncrementalTabla + " = @incremental_tabla, tabla_verificar = @tabla_verificar, campo_union = @campo_verificar WHERE id_volcado = @old_id";
             ConexionDB.addParameter("@id_tabla", id_tabla, System.Data.DbType.UInt32, ref comm);
             ConexionDB.addParameter("@esquema_destino", esquema_destino, System.Data.DbType.String, ref comm);
             ConexionDB.addParameter("@tabla_destino", tabla_destino, System.Data.DbType.String, ref comm);
@@ -514,7 +507,7 @@ namespace ImportadorBD.Datos
                 if (nFilas > 0)
                 {
                     //Se eliminan los campos guardados previos al cambio, una vez hecho el cambio
-                    if (dt != id_tabla)
+                    if (id_tabla_anterior != id_tabla)
                     {
                         if (!this.deleteAllCamposVolcado(id_volcado)) return false;
                     }

@@ -333,8 +333,7 @@ namespace ImportadorBD.Datos
 			string query = "SELECT p.id_programa AS Id, p.nombre AS Nombre, pe.nombre AS Periocidad, c.nombre AS `Conexión` FROM programas AS p INNER JOIN " + periocidad + " AS pe ON p." + id_periocidad + " = pe." + id_periocidad_programa + " INNER JOIN conexiones AS c ON p.id_conexion = c.id_conexion WHERE p.habilitado = 1 GROUP BY p.id_programa";
 			DbCommand Query = ConexionDB.CreateCommand();
 			Query.CommandText = query;
-			DataTable dtable = ConexionDB.ExecuteDataTable(Query);
-			return dtable;
+			return ConexionDB.ExecuteDataTable(Query);
 		}
 
 		public DataTable getAllConexionesCuentaView()
@@ -375,8 +374,7 @@ namespace ImportadorBD.Datos
 				"c.id_conexion";
 			DbCommand Query = ConexionDB.CreateCommand();
 			Query.CommandText = query;
-			DataTable dtable = ConexionDB.ExecuteDataTable(Query);
-			return dtable;
+			return ConexionDB.ExecuteDataTable(Query);
 		}
 
 		public DataTable getTableBy(string table, string key, Object value)
@@ -398,8 +396,7 @@ namespace ImportadorBD.Datos
 				param.Value = value;
 				Query.Parameters.Add(param);
 			}
-			DataTable dtable = ConexionDB.ExecuteDataTable(Query);
-			return dtable;
+			return ConexionDB.ExecuteDataTable(Query);
 		}
 
 		public Hashtable getAllCamposTipos()
@@ -440,8 +437,7 @@ namespace ImportadorBD.Datos
 				// LAST_INSERT_ID return the existing row's id on a repeat, so the caller gets the
 				// same id whether the schema was new or not. The CAST to UNSIGNED makes the scalar
 				// a ulong so the unboxing cast works. Any failure returns 0, which means "no id".
-				ulong id_esquema = (ulong)ConexionDB.ExecuteScalar(Query);
-				return id_esquema;
+				return (ulong)ConexionDB.ExecuteScalar(Query);
 			}
 			catch (Exception ex)
 			{
@@ -609,8 +605,7 @@ namespace ImportadorBD.Datos
 
 			try
 			{
-				ulong id_campo = (ulong)ConexionDB.ExecuteScalar(Query);
-				return id_campo;
+				return (ulong)ConexionDB.ExecuteScalar(Query);
 			}
 			catch (Exception ex)
 			{
@@ -678,8 +673,7 @@ namespace ImportadorBD.Datos
 
 			try
 			{
-				ulong campo_tipo_id = (ulong)ConexionDB.ExecuteScalar(Query);
-				return campo_tipo_id;
+				return (ulong)ConexionDB.ExecuteScalar(Query);
 			}
 			catch (Exception ex)
 			{
@@ -690,7 +684,6 @@ namespace ImportadorBD.Datos
 
 		public bool hasEsquemas(int id_conexion)
 		{
-			bool exists;
 			DbCommand Query = ConexionDB.CreateCommand();
 			string query = "SELECT\n" +
 				"	e.id_esquema\n" +
@@ -710,9 +703,7 @@ namespace ImportadorBD.Datos
 			DataTable dtable = ConexionDB.ExecuteDataTable(Query);
 
 			// True when the connection has at least one stored schema.
-			exists = dtable.Rows.Count > 0;
-
-			return exists;
+			return dtable.Rows.Count > 0;
 		}
 	}
 }

@@ -50,8 +50,7 @@ namespace ImportadorBD.Datos
                 "INNER JOIN drivers_tipos AS dt ON dt.id_driver_tipo = d.id_driver_tipo " +
                 "ORDER BY c.id_conexion";
 
-            DataTable aDataTable = ConexionDB.ExecuteDataTable(myCommand);
-            return aDataTable;
+            return ConexionDB.ExecuteDataTable(myCommand);
         }
 
         public DataTable getAllServidoresView()
@@ -71,8 +70,7 @@ namespace ImportadorBD.Datos
                 "FROM servidores AS s " +
                 "ORDER BY s.id_servidor";
 
-            DataTable aDataTable = ConexionDB.ExecuteDataTable(myCommand);
-            return aDataTable;
+            return ConexionDB.ExecuteDataTable(myCommand);
         }
 
         public DataTable getAllDriversView()
@@ -93,23 +91,22 @@ namespace ImportadorBD.Datos
                 "GROUP BY d.id_driver, d.driver, dt.driver_tipo " +
                 "ORDER BY d.id_driver";
 
-            DataTable aDataTable = ConexionDB.ExecuteDataTable(myCommand);
-            return aDataTable;
+            return ConexionDB.ExecuteDataTable(myCommand);
         }
 
         public DataTable getAllCamposView(int id_conexion)
         {
-            string par1 = "longitud";
-            string par2 = "decimales";
-            string par3 = "is_pk";
+            string colLongitud = "longitud";
+            string colDecimales = "decimales";
+            string colIsPk = "is_pk";
             string aSQL =
                 "SELECT e.nombre AS `Esquema`, " +
                 "t.nombre AS `Tabla`, " +
                 "cm.nombre AS `Campo`, " +
                 "cmt.campo_tipo AS `Tipo`, " +
-                "cm." + par1 + " AS `Longitud`, " +
-                "cm." + par2 + " AS `Decimales`, " +
-                "IF(cm." + par3 + " = 1, 'true', 'false') AS `IsKey` " +
+                "cm." + colLongitud + " AS `Longitud`, " +
+                "cm." + colDecimales + " AS `Decimales`, " +
+                "IF(cm." + colIsPk + " = 1, 'true', 'false') AS `IsKey` " +
                 "FROM esquemas AS e " +
                 "INNER JOIN conexiones AS c ON e.id_conexion = c.id_conexion " +
                 "INNER JOIN tablas AS t ON t.id_esquema = e.id_esquema " +
@@ -164,7 +161,7 @@ namespace ImportadorBD.Datos
         }
 
         /// <summary>
-        /// C3: último id_importacion existente (baseline para la pestaña Manual).
+        /// Último id_importacion existente (baseline para la pestaña Manual).
         /// </summary>
         public long getMaxIdImportacion()
         {
@@ -240,7 +237,7 @@ namespace ImportadorBD.Datos
         }
 
         /// <summary>
-        /// C3: progreso por volcado manual (última importación posterior al baseline).
+        /// Progreso por volcado manual (última importación posterior al baseline).
         /// </summary>
         public DataTable getProgresoVolcadoManual(int idVolcado, long baseline)
         {
@@ -302,12 +299,12 @@ namespace ImportadorBD.Datos
                 DatosTrace.Error("hayImportacionEnProceso", ex);
                 // On error this reports an import in progress, so the caller does not start a new
                 // one.
-                return true; // C1: fallar cerrado
+                return true; // fallar cerrado
             }
         }
 
         /// <summary>
-        /// Paso 3: true si el programa ya tiene alguna importación en proceso (id_estado=2 sin fh_fin).
+        /// true si el programa ya tiene alguna importación en proceso (id_estado=2 sin fh_fin).
         /// Cierre por programa: uno queda bloqueado solo si ESE programa tiene carga activa,
         /// no por una carga en otro.
         /// </summary>
@@ -349,7 +346,7 @@ namespace ImportadorBD.Datos
         }
 
         // ------------------------------------------------------------------
-        // echafaje: Programas_Ejecuciones (lote) + id_programa_ejecucion
+        // Programas_Ejecuciones (lote) + id_programa_ejecucion
         // ------------------------------------------------------------------
 
         /// <summary>
