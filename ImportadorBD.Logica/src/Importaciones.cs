@@ -461,7 +461,7 @@ namespace ImportadorBD.Logica
             Func<bool> cancel = delegate() { return cancelRequested != null && cancelRequested(); };
 
             bool result = true;
-            ulong id_esquema, id_tabla, id_campo;
+            ulong id_esquema, id_tabla, id_campo_tipo;
             string tipo_campo;
             // Cache of type name to type id. New types are added to it as they are created, so
             // each type is inserted at most once per run.
@@ -507,19 +507,19 @@ namespace ImportadorBD.Logica
                             if ((bool)campoRow["IsLong"])
                                 tipo_campo += "(long)";
                             if (tipos.ContainsKey(tipo_campo))
-                                id_campo = (ulong)tipos[tipo_campo];
+                                id_campo_tipo = (ulong)tipos[tipo_campo];
                             else
                             {
-                                id_campo = conexionServidor.addCampoTipo(tipo_campo);
-                                tipos.Add(tipo_campo, id_campo);
+                                id_campo_tipo = conexionServidor.addCampoTipo(tipo_campo);
+                                tipos.Add(tipo_campo, id_campo_tipo);
                             }
-                            if (id_campo == 0) { result = false; break; }
+                            if (id_campo_tipo == 0) { result = false; break; }
                             // The ColumnSize cast throws if the column holds DBNull, and the
                             // NumericPrecision parse throws if it is empty. Either one is caught
                             // below and rolls back the run.
                             ulong r = conexionServidor.addCampo(id_tabla,
                                 campoRow["ColumnName"].ToString(),
-                                id_campo,
+                                id_campo_tipo,
                                 (bool)campoRow["IsKey"],
                                 (int)campoRow["ColumnSize"],
                                 int.Parse(campoRow["NumericPrecision"].ToString()));
@@ -1062,23 +1062,23 @@ namespace ImportadorBD.Logica
         {
             // Only the first of a comma list is used. For example, "FechaMod, FechaAlta" gives
             // "FechaMod", which is then translated through the mapping.
-            string cols = (incrementalCampo ?? "").Split(',')[0].Trim();
-            if (string.IsNullOrEmpty(cols)) return cols;
+            string columna = (incrementalCampo ?? "").Split(',')[0].Trim();
+            if (string.IsNullOrEmpty(columna)) return columna;
             try
             {
                 DataTable t = conexionServidor.getCamposDestinoByIdVolcado(id_volcado);
                 foreach (DataRow r in t.Rows)
                 {
-                    if (string.Equals(r["campo"].ToString(), cols, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(r["campo"].ToString(), columna, StringComparison.OrdinalIgnoreCase))
                     {
                         string d = r["nombre_campo_bd"].ToString();
                         // A mapped row with an empty destination name keeps the source name.
-                        return string.IsNullOrEmpty(d) ? cols : d;
+                        return string.IsNullOrEmpty(d) ? columna : d;
                     }
                 }
             }
             catch { }
-            return cols;
+            return columna;
         }
 
         /// <summary>
@@ -1295,7 +1295,7 @@ namespace ImportadorBD.Logica
         {
             var result = true;
             String tipo_campo;
-            ulong id_campo, id_tabla;
+            ulong id_campo_tipo, id_tabla;
             Hashtable tipos;
             // The cache of type name to type id grows as new types are added, for the whole call.
             tipos = this.conexionServidor.getAllCamposTipos();
@@ -1311,20 +1311,20 @@ namespace ImportadorBD.Logica
                         tipo_campo += "(long)";
                     if (tipos.ContainsKey(tipo_campo))
                     {
-                        id_campo = (ulong)(tipos[tipo_campo]);
+                        id_campo_tipo = (ulong)(tipos[tipo_campo]);
                     }
                     else
                     {
-                        id_campo = this.conexionServidor.addCampoTipo(tipo_campo);
-                        tipos.Add(tipo_campo, id_campo);
+                        id_campo_tipo = this.conexionServidor.addCampoTipo(tipo_campo);
+                        tipos.Add(tipo_campo, id_campo_tipo);
                     }
 
-                    if (id_campo != 0)
+                    if (id_campo_tipo != 0)
                     {
                         ulong r = this.conexionServidor.addCampo(
                             id_tabla,
                             campoRow["ColumnName"].ToString(),
-                            id_campo,
+                            id_campo_tipo,
                             (bool)campoRow["IsKey"],
                             (int)campoRow["ColumnSize"],
                             int.Parse(campoRow["NumericPrecision"].ToString())
@@ -2041,7 +2041,7 @@ namespace ImportadorBD.Logica
             // error, so an importación is never left running.
             bool finalizado = false;     // true cuando ya se ha puesto fh_fin
             bool borradoPrevio = false;
-            string cmd_insert, valores, cmd_origen, cmd_destino, cmd_duplicate, cmd_destino_tmp, condicion_origen, condicion_borrado, formato_fecha;
+            string cmd_insert, valores, cmd_origen, cmd_contar_origen, cmd_duplicate, cmd_destino_tmp, condicion_origen, condicion_borrado, formato_fecha;
             bool modoIncremental = false;
             string cadenafecha;
             string campos_s2 = "";
@@ -2068,7 +2068,6 @@ namespace ImportadorBD.Logica
                 // The first read of the dump only gathers the context for deletions. The same row
                 // is read again below for the load itself.
                 int id_volcado_local = int.Parse(dTabla.Rows[0]["id_volcado"].ToString());
-                ulong id_importacion_local = id_importacion;
 
                 dTabla = this.conexionServidor.getTableBy("volcados", "id_volcado", id_volcado_local);
                 if (dTabla.Rows.Count == 1)
@@ -2125,7 +2124,7 @@ namespace ImportadorBD.Logica
                         // prefixed with p., and first_insert, last_update and sysGUID are added.
                         modoSage = true;
                         FaseImportacion(id_importacion, "Buscando/propagando eliminados (Sage)");
-                        QuitarDeletesTablasSage(delete_esquema_destino, delete_tabla_destino, delete_incremental_campo, delete_incremental_tabla, delete_campo_fecha, id_importacion_local, delete_esquema_origen, delete_tabla_origen, id_volcado_local);
+                        QuitarDeletesTablasSage(delete_esquema_destino, delete_tabla_destino, delete_incremental_campo, delete_incremental_tabla, delete_campo_fecha, id_importacion, delete_esquema_origen, delete_tabla_origen, id_volcado_local);
                     }
                 }
                 else if (deleteActivados && borradoPrevio && !esTablaBak && (delete_esquema_destino == "murano" || delete_esquema_destino == "gestoria"))
@@ -2187,7 +2186,7 @@ namespace ImportadorBD.Logica
 
                                 cmd_insert = "INSERT INTO `" + esquema_destino + "`.`" + tabla_destino + "` (";
                                 cmd_origen = "SELECT ";
-                                cmd_destino = "SELECT COUNT(*) FROM ";
+                                cmd_contar_origen = "SELECT COUNT(*) FROM ";
                                 cmd_duplicate = " ON DUPLICATE KEY UPDATE ";
                                 cmd_destino_tmp = "DELETE FROM `" + esquema_destino + "`.`" + tabla_destino + "`";
 
@@ -2220,7 +2219,7 @@ namespace ImportadorBD.Logica
                                     if (modoSage)
                                     {
                                         cmd_origen += "p." + conexionODBC.quote(campoRow["campo"].ToString()) + ", ";
-                                        cmd_destino = cmd_destino.Replace("(*)", "(p.*)");
+                                        cmd_contar_origen = cmd_contar_origen.Replace("(*)", "(p.*)");
                                     }
                                     else
                                     {
@@ -2249,7 +2248,7 @@ namespace ImportadorBD.Logica
                                     // '-', ':' and ' ' leaves the digits plus ".mmm".
                                     cmd_origen += "REPLACE(REPLACE(REPLACE(CONVERT(VARCHAR, s.first_insert,121), '-',''),':',''),' ','') AS first_insert, REPLACE(REPLACE(REPLACE(CONVERT(VARCHAR, s.last_update, 121), '-', ''), ':', ''), ' ', '') AS last_update, s.sysGUID FROM ";
                                     cmd_origen += conexionODBC.quoteSchema(esquema_origen, tabla_origen) + " AS p";
-                                    cmd_destino += conexionODBC.quoteSchema(esquema_origen, tabla_origen) + " AS p";
+                                    cmd_contar_origen += conexionODBC.quoteSchema(esquema_origen, tabla_origen) + " AS p";
                                 }
                                 else
                                 {
@@ -2257,7 +2256,7 @@ namespace ImportadorBD.Logica
                                     cmd_insert = cmd_insert.Substring(0, cmd_insert.Length - 2) + ") VALUES ";
                                     cmd_origen = cmd_origen.Substring(0, cmd_origen.Length - 2) + " FROM ";
                                     cmd_origen += conexionODBC.quoteSchema(esquema_origen, tabla_origen);
-                                    cmd_destino += conexionODBC.quoteSchema(esquema_origen, tabla_origen);
+                                    cmd_contar_origen += conexionODBC.quoteSchema(esquema_origen, tabla_origen);
                                 }
                                 campos_s2 = campos_s2.Remove(campos_s2.Length - 2);
                                 // Drops the trailing comma of the last SET pair.
@@ -2269,10 +2268,10 @@ namespace ImportadorBD.Logica
                                 if (condicion_origen != "" | modoIncremental)
                                 {
                                     MatchCollection matches = rgx_variable.Matches(condicion_origen ?? "");
-                                    int tipoUltimaFecha = 0;
+                                    int rectificacionHoras = 0;
                                     // PostgreSQL sources pass 2 to the last-import lookup. Every
                                     // other source passes 0.
-                                    if (conexionODBC.Tipo == "PostgreSQL") tipoUltimaFecha = 2;
+                                    if (conexionODBC.Tipo == "PostgreSQL") rectificacionHoras = 2;
 
                                     // Threshold priority: the explicit start date; then MAX of the
                                     // incremental column in the destination minus
@@ -2295,7 +2294,7 @@ namespace ImportadorBD.Logica
                                         }
                                         else
                                         {
-                                            fh_ultima_importacion_volcado = conexionServidor.getUltimaFechaHoraImportacion(id_volcado, id_importacion, false, tipoUltimaFecha);
+                                            fh_ultima_importacion_volcado = conexionServidor.getUltimaFechaHoraImportacion(id_volcado, id_importacion, false, rectificacionHoras);
                                             ImportadorLogger.Info("Volcado " + id_volcado + ": umbral incremental por MAX(" + columnaIncremental + ") en destino no disponible (columna ausente o tabla vacía); se usa MAX(fh_inicio) como fallback.");
                                         }
                                     }
@@ -2322,11 +2321,11 @@ namespace ImportadorBD.Logica
                                     {
                                         foreach (Match match in matches)
                                         {
-                                            string variable = match.Value.ToString();
+                                            string variable = match.Value;
                                             string valorVariable = "";
                                             if (vars.ContainsKey(variable))
                                             {
-                                                int indiceVariable = int.Parse(vars[match.Value.ToString()].ToString());
+                                                int indiceVariable = int.Parse(vars[match.Value].ToString());
                                                 // is_sql variables run their text as a query on the
                                                 // destination, and the scalar result is used.
                                                 if (int.Parse(dConfig.Rows[indiceVariable]["is_sql"].ToString()) == 1)
@@ -2396,7 +2395,7 @@ namespace ImportadorBD.Logica
                                         if (!modoSage)
                                         {
                                             cmd_origen += " WHERE " + condicion_origen;
-                                            cmd_destino += " WHERE " + condicion_origen;
+                                            cmd_contar_origen += " WHERE " + condicion_origen;
                                         }
                                         // When there is a real condition, the incremental filter
                                         // is joined to it with AND.
@@ -2410,7 +2409,7 @@ namespace ImportadorBD.Logica
                                     if (modoSage)
                                     {
                                         cmd_origen += " JOIN (SELECT ";
-                                        cmd_destino += " JOIN (SELECT ";
+                                        cmd_contar_origen += " JOIN (SELECT ";
                                         cte_cambios = "WITH cambios AS (SELECT ";
                                     }
 
@@ -2437,7 +2436,7 @@ namespace ImportadorBD.Logica
                                     if (modoSage)
                                     {
                                         cmd_origen += join_campos + " c.first_insert, c.last_update, c.sysGUID FROM cambios AS c WHERE c.[ROW_NUMBER] = 1) AS S ON ";
-                                        cmd_destino += join_campos + " c.first_insert, c.last_update, c.sysGUID FROM cambios AS c WHERE c.[ROW_NUMBER] = 1) AS S ON ";
+                                        cmd_contar_origen += join_campos + " c.first_insert, c.last_update, c.sysGUID FROM cambios AS c WHERE c.[ROW_NUMBER] = 1) AS S ON ";
                                         // The change list, per key: FIRST_VALUE over ascending
                                         // change time gives the first insert. ROW_NUMBER over
                                         // descending change time marks the latest change as 1, and
@@ -2502,7 +2501,7 @@ namespace ImportadorBD.Logica
                                                 }
                                                 cmd_origen += whereIncremental + filtroIncremental;
                                                 if (!modoSage)
-                                                    cmd_destino += whereIncremental + filtroIncremental;
+                                                    cmd_contar_origen += whereIncremental + filtroIncremental;
                                                 mismaTabla = true;
                                             }
                                             else
@@ -2513,9 +2512,9 @@ namespace ImportadorBD.Logica
                                                     // The count query reuses the source query from FROM
                                                     // onward, then counts distinct sysGUID under the
                                                     // same CTE, so it matches what the reader returns.
-                                                    cmd_destino = cmd_origen.Substring(cmd_origen.IndexOf("FROM"), cmd_origen.Length - cmd_origen.IndexOf("FROM"));
+                                                    cmd_contar_origen = cmd_origen.Substring(cmd_origen.IndexOf("FROM"), cmd_origen.Length - cmd_origen.IndexOf("FROM"));
                                                     cmd_origen = cte_cambios + cmd_origen;
-                                                    cmd_destino = cte_cambios + "SELECT COUNT(DISTINCT s.sysGUID) " + cmd_destino;
+                                                    cmd_contar_origen = cte_cambios + "SELECT COUNT(DISTINCT s.sysGUID) " + cmd_contar_origen;
                                                 }
                                                 else
                                                 {
@@ -2524,7 +2523,7 @@ namespace ImportadorBD.Logica
                                                     // the threshold, the join fetches that version, and
                                                     // rows marked as deleted are left out.
                                                     cmd_origen = "SELECT " + campos_s2 + " FROM ( SELECT " + incrementalCampo + ", MAX(ISNULL(lsysDateUpdate, lsysDateInsert)) AS a FROM " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " WHERE " + condicionAnd + " (lsysDateUpdate > '" + cadenafecha + "' OR lsysDateInsert > '" + cadenafecha + "') GROUP BY " + incrementalCampo + ") As s INNER JOIN " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " AS s2 ON " + join_campos + " (s2.lsysDateUpdate = s.a OR s2.lsysDateInsert = s.a) WHERE s2.lsysDateDelete IS NULL";
-                                                    cmd_destino = "SELECT COUNT(*) FROM ( SELECT " + incrementalCampo + ", MAX(ISNULL(lsysDateUpdate, lsysDateInsert)) AS a FROM " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " WHERE " + condicionAnd + " (lsysDateUpdate > '" + cadenafecha + "' OR lsysDateInsert > '" + cadenafecha + "') GROUP BY " + incrementalCampo + ") As s INNER JOIN " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " AS s2 ON " + join_campos + " (s2.lsysDateUpdate = s.a OR s2.lsysDateInsert = s.a) WHERE s2.lsysDateDelete IS NULL";
+                                                    cmd_contar_origen = "SELECT COUNT(*) FROM ( SELECT " + incrementalCampo + ", MAX(ISNULL(lsysDateUpdate, lsysDateInsert)) AS a FROM " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " WHERE " + condicionAnd + " (lsysDateUpdate > '" + cadenafecha + "' OR lsysDateInsert > '" + cadenafecha + "') GROUP BY " + incrementalCampo + ") As s INNER JOIN " + conexionODBC.quoteSchema(esquema_origen, incrementalTabla) + " AS s2 ON " + join_campos + " (s2.lsysDateUpdate = s.a OR s2.lsysDateInsert = s.a) WHERE s2.lsysDateDelete IS NULL";
                                                 }
                                                 mismaTabla = false;
                                             }
@@ -2691,7 +2690,7 @@ namespace ImportadorBD.Logica
                                     {
                                         // A failed or timed-out count is not fatal. The load goes
                                         // on without a total.
-                                        totalOrigen = int.Parse(conexionODBC.executeScalar(cmd_destino).ToString());
+                                        totalOrigen = int.Parse(conexionODBC.executeScalar(cmd_contar_origen).ToString());
                                         conexionServidor.updateImportacion(id_importacion, "registros_origen", totalOrigen);
                                         FaseImportacion(id_importacion, "Leídas " + totalOrigen + " filas del origen");
                                     }
@@ -3501,7 +3500,7 @@ namespace ImportadorBD.Logica
                         {
                             // The run record is closed as CON_ERRORES before the exception is
                             // rethrown.
-                            this.conexionServidor.cerrarProgramaEjecucion(this._idProgramaEjecucion, "CON_ERRORES", lanzados, correctos, fallidos, (int?)(procEjecutado.GetValueOrDefault() == 1 ? 1 : 0));
+                            this.conexionServidor.cerrarProgramaEjecucion(this._idProgramaEjecucion, "CON_ERRORES", lanzados, correctos, fallidos, procEjecutado.GetValueOrDefault() == 1 ? 1 : 0);
                         }
                         catch { }
                         throw;
@@ -3518,22 +3517,22 @@ namespace ImportadorBD.Logica
 
         /// <summary>Importa y, si falla por un error transitorio (timeouts, bloqueos, conexión…), reintenta
         /// con espera creciente reconectando origen y destino.</summary>
-        private bool ImportarConReintentos(ulong n, string incCampo, string incTabla, int maxIntentos = 3)
+        private bool ImportarConReintentos(ulong id_importacion, string incCampo, string incTabla, int maxIntentos = 3)
         {
             // Retries only when _ultimoErrorVolcado looks transient, and not after a stop or
             // cancel request. With maxIntentos=3 the waits are 10 s and then 20 s.
             int intentos = 0;
             while (true)
             {
-                bool ok = Importar(n, incCampo, incTabla);
+                bool ok = Importar(id_importacion, incCampo, incTabla);
                 if (ok) return true;
                 intentos++;
                 bool detener = ServiceStopRequested || (Worker != null && Worker.CancellationPending);
                 if (intentos >= maxIntentos || detener || !EsErrorTransitorio(_ultimoErrorVolcado))
                     return false;
                 int espera = 10 * intentos;
-                ImportadorLogger.Warning("Volcado (importación " + n + ") falló por error TRANSITORIO [" + _ultimoErrorVolcado + "]. Reintento " + intentos + "/" + (maxIntentos - 1) + " tras " + espera + "s.");
-                try { FaseImportacion(n, "Fallo transitorio; reintentando en " + espera + "s (intento " + intentos + "/" + (maxIntentos - 1) + ")"); } catch { }
+                ImportadorLogger.Warning("Volcado (importación " + id_importacion + ") falló por error TRANSITORIO [" + _ultimoErrorVolcado + "]. Reintento " + intentos + "/" + (maxIntentos - 1) + " tras " + espera + "s.");
+                try { FaseImportacion(id_importacion, "Fallo transitorio; reintentando en " + espera + "s (intento " + intentos + "/" + (maxIntentos - 1) + ")"); } catch { }
                 try { System.Threading.Thread.Sleep(espera * 1000); } catch { }
                 // Reconnection errors are ignored. The next Importar reports them.
                 try { ConectarODBC(); } catch { }
@@ -3725,16 +3724,12 @@ namespace ImportadorBD.Logica
 
         public bool EliminarTabla(string tabla)
         {
-            bool result = true;
-            result = this.conexionServidor.deleteTable(tabla);
-            return result;
+            return this.conexionServidor.deleteTable(tabla);
         }
 
         public bool VerificarImportacion(string esquema_origen, string tabla_origen, string esquema_dest, string tabla_dest, string campo_union, string id_volcado, int id_programa)
         {
-            bool result = true;
-            result = this.conexionServidor.comparar(esquema_origen, tabla_origen, esquema_dest, tabla_dest, campo_union, id_volcado, id_programa);
-            return result;
+            return this.conexionServidor.comparar(esquema_origen, tabla_origen, esquema_dest, tabla_dest, campo_union, id_volcado, id_programa);
         }
 
         public int getIncrementalDestino(string grupo, string contador, string tablaContadores)
