@@ -32,7 +32,7 @@ namespace ImportadorBD.Logica
             periodo = m.Month;
         }
 
-        // ─────────────────────────── Fase A: plan ───────────────────────────
+        // ─────────────────────────── plan ───────────────────────────
 
         public class Resultado
         {

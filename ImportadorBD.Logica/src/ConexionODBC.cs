@@ -782,8 +782,7 @@ namespace ImportadorBD.Logica
         public int getIncremental(string grupo, string contador, string tablaContadores)
         {
             int contadorValue = -1;
-            DateTime today = DateTime.Today;
-            int yearValue = today.Year;
+            int yearValue = DateTime.Today.Year;
             using (DbDataReader dataReader = DataReaderQuery("SELECT sysContadorValor  FROM " + tablaContadores + " WHERE sysGrupo = " + grupo + " AND sysNombreContador = '" + Esc(contador) + "' AND sysEjercicio = " + yearValue)) {
             if (dataReader.HasRows)
             {
@@ -1017,13 +1016,13 @@ namespace ImportadorBD.Logica
                                     long asiento, bool usaAsiento, bool usaProyecto)
         {
             // Literales de texto escapados con Esc(); los enteros van directos.
-            string z = "CodigoEmpresa=" + empresa.ToString()
+            string where = "CodigoEmpresa=" + empresa.ToString()
                      + " AND Ejercicio=" + ejercicio.ToString()
                      + " AND NumeroPeriodo=" + periodo.ToString()
                      + " AND Comentario=N'" + Esc(comentario) + "'";
-            if (usaProyecto) z += " AND CodigoProyecto=N'" + Esc(proyecto) + "'";
-            if (usaAsiento)  z += " AND Asiento=" + asiento.ToString();
-            object o = executeScalar("SELECT COUNT(*) FROM [Logic].[dbo].[AnaMovimientos] WHERE " + z);
+            if (usaProyecto) where += " AND CodigoProyecto=N'" + Esc(proyecto) + "'";
+            if (usaAsiento)  where += " AND Asiento=" + asiento.ToString();
+            object o = executeScalar("SELECT COUNT(*) FROM [Logic].[dbo].[AnaMovimientos] WHERE " + where);
             return (o == null || o == DBNull.Value) ? 0 : Convert.ToInt32(o);
         }
 
@@ -1032,7 +1031,7 @@ namespace ImportadorBD.Logica
         /// comprobar (proveedor distinto de SQL Server, tabla vacía o error), true/false si
         /// se pudo consultar.
         /// </summary>
-        public System.Nullable<bool> existeTablaOrigen(string esquema, string tabla)
+        public bool? existeTablaOrigen(string esquema, string tabla)
         {
             try
             {
@@ -1076,8 +1075,7 @@ namespace ImportadorBD.Logica
         /// <param name="nuevoValor">Número al que se le asginara en la tabla.</param>
         public void setIncremental(string grupo, string contador, string tablaContadores, int nuevoValor)
         {
-            DateTime today = DateTime.Today;
-            int yearValue = today.Year;
+            int yearValue = DateTime.Today.Year;
             this.executeScalar("UPDATE " + tablaContadores + " SET sysContadorValor =  " + nuevoValor + " WHERE sysGrupo = " + grupo + " AND sysNombreContador = '" + Esc(contador) + "' AND sysEjercicio = " + yearValue);
         }
 

@@ -442,13 +442,13 @@ namespace ImportadorBD.Logica
 
                                 // The last state being 4 or 6 triggers a catch-up regardless of
                                 // elapsed time.
-                                bool ultimoFue = (ultimoEstado == 4 ||
+                                bool ultimoFueError = (ultimoEstado == Datos.ConexionServidor.Estados.Error ||
                                                   ultimoEstado == 6);
                                 // A program with no successful run yet, or whose last success is
                                 // older than one interval, is treated as skipped.
                                 bool skip = intervaloMs > 0 && (ultimoOk == null || (ahora - ultimoOk.Value).TotalMilliseconds > intervaloMs);
 
-                                if (ultimoFue || skip)
+                                if (ultimoFueError || skip)
                                 {
                                     // For example, the 3rd programmed entry waits 5000 + 3×4000 =
                                     // 17000 ms. The count includes programs that did not need a
@@ -458,7 +458,7 @@ namespace ImportadorBD.Logica
                                     // or Detener disposes it even if it has not fired yet.
                                     lista_programas.Add(new Timer(timerCallback, id_programa, catchupDelay, Timeout.Infinite));
                                     ImportadorLogger.Info("Catch-up: programa " + id_programa + " se ejecutará ya en " +
-                                        catchupDelay + " ms (motivo=" + (ultimoFue ? "último intento con error" : "ejecución saltada") +
+                                        catchupDelay + " ms (motivo=" + (ultimoFueError ? "último intento con error" : "ejecución saltada") +
                                         ", último_estado=" + ultimoEstado + ", último_ok=" + (ultimoOk.HasValue ? ultimoOk.Value.ToString("yyyy-MM-dd HH:mm") : "nunca") + ").");
                                 }
                             }

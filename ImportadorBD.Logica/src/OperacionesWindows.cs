@@ -134,7 +134,7 @@ namespace ImportadorBD.Logica
         {
             if (ODBCDriverList_ == null || force_update == true)
             {
-                List<String> columnas_ = new List<String>();
+                List<String> drivers_ = new List<String>();
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software");
                 if (key != null)
                 {
@@ -147,17 +147,17 @@ namespace ImportadorBD.Logica
                             using (RegistryKey padre = key) key = padre.OpenSubKey("ODBC Drivers");
                             if (key != null)
                             {
-                                foreach (String socket_nombre in key.GetValueNames())
+                                foreach (String nombre_driver in key.GetValueNames())
                                 {
-                                    columnas_.Add(socket_nombre);
+                                    drivers_.Add(nombre_driver);
                                 }
                             }
                             try { key.Close(); } catch { }
                         }
                     }
                 }
-                columnas_.Sort();
-                ODBCDriverList_ = columnas_;
+                drivers_.Sort();
+                ODBCDriverList_ = drivers_;
             }
             return ODBCDriverList;
         }
